@@ -1,0 +1,23 @@
+using System.Collections.Generic;
+
+namespace Zalnovia.Core.UDP
+{
+    public interface IBackendSessionMessageHandler
+    {
+        void RecievePacket(ReceivedPacket bytes);
+
+        IList<UDPMessageBase> GetMessagesToSend();
+
+		SessionInfo GetSessionInfo();
+
+        bool ValidateMessage(UDPMessageBase messageBase);
+
+        void ProccessBaseCommand(UDPMessageBase messageBase);
+
+        bool ShouldUnregister
+        {
+            get;
+            set;
+        }
+    }
+}
