@@ -52,9 +52,8 @@ namespace QuaroLia
             // Deserializing from the bytes yields a copy, so the server never shares state with
             // the sender's object.
             UDPMessageBase testMessage1 = m_factory.DeserializeMessage(msg.GetMessagePayloadType(), reader);
-            // The server sees every client message as coming from player 0, whatever id the sender
-            // set.
-            testMessage1.Header = new ZalnoviaUDPProtocolHeader { playerId = 0 };
+            // The server sees the player id the sender set.
+            testMessage1.Header = new ZalnoviaUDPProtocolHeader { playerId = msg.Header.playerId };
 
             // send the message
             m_server.HandleNetworkMessage(testMessage1);
@@ -187,7 +186,7 @@ namespace QuaroLia
             List<SessionInfo.SessionConnectionState> list = new List<SessionInfo.SessionConnectionState>();
             for (int i = 0; i < m_clients.Count; ++i)
             {
-                list.Add(SessionInfo.SessionConnectionState.eCONNECTED);
+                list.Add(SessionInfo.SessionConnectionState.Connected);
             }
 
             return list;

@@ -7,7 +7,7 @@ namespace QuaroLia
     /// <summary>
     /// A client created to simulate random car setups for qualifying times
     /// </summary>
-    public class DummyClient : IClientNetworkReceiver
+    public partial class DummyClient : IClientNetworkReceiver
     {
         /// <summary>
         /// Called if specified to do so by the particular derived class behaviour
@@ -32,16 +32,6 @@ namespace QuaroLia
             int seed = 123;
             r = new Random(seed);
             PlayerTeamIndex = teamIndex;
-        }
-
-        public void HandleNetworkMessage(UDPMessageBase request)
-        {
-            // Any RaceUpdate triggers a new send-out, so the client resends a setup on every
-            // update it receives.
-            if (request is QuaroLia.Messages.RaceUpdate)
-            {
-                sendUpdatedQualifyingSetup();
-            }
         }
 
         /// <summary>

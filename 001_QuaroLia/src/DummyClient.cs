@@ -11,17 +11,11 @@ namespace QuaroLia
   /// Test receiver that only logs and sets flags; once RaceFinished arrives it ignores everything
   /// else.
   /// </summary>
-  public class DummyClient : IClientNetworkReceiver
+  public partial class DummyClient : IClientNetworkReceiver
   {
-    public int PlayerTeamIndex { get; }
     public bool NeedsToSendReadyMessage = false;
     public bool NeedsToSendLapWatchedMessage = false;
     private bool m_disconnected = false;
-
-    public DummyClient(int playerID)
-    {
-      PlayerTeamIndex = playerID;
-    }
 
     public void HandleNetworkMessage(UDPMessageBase request)
     {
@@ -30,13 +24,20 @@ namespace QuaroLia
         return;
       }
 
-      // Payload type 10 is compared as a raw number, not through GameMessageType.
+      // Any RaceTickFast triggers a new send-out, so the client resends a setup on every
+      // update it receives.
+      if (request is RaceTickFast)
+      {
+        sendUpdatedQualifyingSetup();
+      }
+
+      // Payload type 10 is compared as a raw number, not through F1MessageTypes.
       if (request.GetMessagePayloadType() == 10)
       {
         NeedsToSendReadyMessage = true;
       }
 
-      if (request.GetMessagePayloadType() == (int) GameMessageType.QualifyingResults)
+      if (request.GetMessagePayloadType() == (int) F1MessageTypes.QualifyingResults)
       {
         var msg = (QualifyingResults) request;
         NeedsToSendLapWatchedMessage = true;
@@ -58,7 +59,7 @@ namespace QuaroLia
         }
       }
 
-      if (request.GetMessagePayloadType() == (int) GameMessageType.RaceFinished)
+      if (request.GetMessagePayloadType() == (int) F1MessageTypes.RaceFinished)
       {
         HDebug.Log(string.Format("Player {0} received RaceFinished", PlayerTeamIndex));
         // Set last so this message is still logged before later ones are dropped.

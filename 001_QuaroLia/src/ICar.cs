@@ -27,5 +27,8 @@ namespace QuaroLia
         /// </summary>
         QualifyingRun GetQualifyingRun(int i);
         bool IsSafetyCar { get; }
+        bool IsPlayerOrRival { get; }
+        int CurrentLap { get; }
+        bool Retired { get; }
     }
 }

@@ -52,7 +52,7 @@ namespace QuaroLia
                         // InvalidCastException, caught below.
                         OnRaceReady((RaceReady)request);
                         break;
-                    case (int)F1MessageTypes.RedirectToSessionServer:
+                    case (int)F1MessageTypes.Redirect:
                         HDebug.Log("MatchmakingAwaiter received Redirect");
                         // Redirect is only logged; state stays unchanged.
                         break;

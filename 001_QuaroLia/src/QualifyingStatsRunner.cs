@@ -36,7 +36,7 @@ namespace QuaroLia
             // No boosts for either team, so times reflect car loadout and setup only.
             BoostRaceData[][] boostData = new BoostRaceData[0][];
 
-            CarLiveryData[] liveries = { null, null };
+            CarLiveryData[] liveries = { default, default };
             CarStats[] cars = { CarStats.MinLoadout(), CarStats.MaxLoadout() };
 
             // No countdown or anything
@@ -110,7 +110,7 @@ namespace QuaroLia
             m_race.Stop();
             // Busy-waits while qualifying closes; this returns only if another thread changes the
             // state.
-            while (m_race.GetState() == SimulationInstanceState.QualifyingClosing) { }
+            while (m_race.GetState() == SimulationInstanceState.Stopping) { }
         }
 
         private void logQualifyingFinished()

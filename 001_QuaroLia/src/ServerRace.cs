@@ -71,7 +71,7 @@ namespace QuaroLia
         /// Gets whether or not this is a live match for the webservice.To determine whether or not the sim should be
         /// an FTUE, check the IsFTUE property.
         /// </summary>
-        public virtual bool LiveMatch { get; } = true;
+        public virtual bool LiveMatch { get; }
         public TeamLoadoutData[] PlayerLoadouts => m_playerLoadouts;
         public virtual bool IsFtue { get; }
 
@@ -90,6 +90,7 @@ namespace QuaroLia
             int seed = (int)System.DateTime.UtcNow.Ticks;
             Rnd = new System.Random(seed);
 
+            LiveMatch = init.LiveMatch;
             TrackLayout = init.layout;
             if (TrackLayout != null)
             {
@@ -1429,6 +1430,13 @@ namespace QuaroLia
             notifyClients( new CarFinishedSector( carIndex, lap, sector, raceTime ) );
         }
 
+        public void rpcCarHasFinishedLap(int carIndex, float lapTime)
+        {
+            var carFinishedLap = new CarFinishedLap( carIndex, lapTime );
+            OnCarHasFinishedLap?.Invoke(carFinishedLap);
+            notifyClients( carFinishedLap );
+        }
+
         /// <summary>
         /// Send out the qualifying results.
         /// </summary>
@@ -1491,7 +1499,7 @@ namespace QuaroLia
             OnRaceFinished?.Invoke();
 
             // set instance state to finished.
-            SetState(SimulationInstanceState.Finished);
+            SetState(SimulationInstanceState.ReadyToStop);
         }
 
         /// <summary>

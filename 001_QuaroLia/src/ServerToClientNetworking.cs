@@ -25,7 +25,7 @@ namespace QuaroLia
 
 			for (ushort i = 0; i < m_numPlayers; i++)
 			{
-				var sessionInfo = new SessionInfo(ProtocolIds.PUBLIC_EVENTS, 2,
+				var sessionInfo = new SessionInfo(ProtocolIds.F1, 2,
 					m_server.GetId(), i, true);
 				sessionInfo.updateFrequencyInMilliseconds = tickRate;
 				sessionInfo.SetSecret(secrets[i]);

@@ -1,16 +1,4 @@
 /// <summary>
-/// Some types of weather
-/// </summary>
-public enum WeatherType
-{
-  Sunny,
-  PartlyCloudy,
-  Cloudy,
-  LightRain,
-  HeavyRain,
-}
-
-/// <summary>
 /// Every type that is not LightRain or HeavyRain counts as dry, including Cloudy.
 /// </summary>
 public static class WeatherTypeExtension

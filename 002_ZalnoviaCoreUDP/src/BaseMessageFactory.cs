@@ -29,6 +29,8 @@ namespace Zalnovia.Core.UDP
 					return new UDPBaseMakeConnectionMessage(reader);
 				case (int)UDPBaseMessageTypes.Redirect:
 					return new UDPBaseRedirectMessage(reader);
+				case (int)UDPBaseMessageTypes.AdjustRateMessage:
+					return new UDPBaseAdjustRateMessage(reader);
 			}
 			return null;
 		}

@@ -51,18 +51,27 @@ namespace Zalnovia.Core.UDP
 
 			if (session.secret != "" && session.secret != null && RequiresProofOfIdentity())
 			{
-				byte[] keyString = Encoding.ASCII.GetBytes(session.secret.Replace("-", ""));
-
-				byte[] headerBytes = Encoding.ASCII.GetBytes(SessionInfo.serverId);
-				byte[] fullHeader = new byte[16];
-				Array.Copy(headerBytes, fullHeader, headerBytes.Length);
-				Array.Copy(headerBytes, 0, fullHeader, 8, headerBytes.Length);
-				this.header.proof = AESCrypto.AES_Encrypt(BitConverter.GetBytes(this.header.sequence), keyString, fullHeader);
+				this.header.proof = CreateProof(this.header.sequence, session.secret, SessionInfo.serverId);
 			}
 			else
 			{
 				this.header.proof = new byte[16];
 			}
+		}
+
+		/// <summary>
+		/// The proof of identity a header carries: the sequence encrypted with the secret (dashes
+		/// removed) as key and the server id, placed at bytes 0 and 8, as iv.
+		/// </summary>
+		public static byte[] CreateProof(uint sequence, string secret, char[] serverId)
+		{
+			byte[] keyString = Encoding.ASCII.GetBytes(secret.Replace("-", ""));
+
+			byte[] headerBytes = Encoding.ASCII.GetBytes(serverId);
+			byte[] fullHeader = new byte[16];
+			Array.Copy(headerBytes, fullHeader, headerBytes.Length);
+			Array.Copy(headerBytes, 0, fullHeader, 8, headerBytes.Length);
+			return AESCrypto.AES_Encrypt(BitConverter.GetBytes(sequence), keyString, fullHeader);
 		}
 
         public abstract void Serialize (ByteWriter writer);

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Text;
 using QuaroLia.Helpers;
 using UnityEngineNetStandard;
+using Zalnovia.Core.UDP;
 
 namespace QuaroLia.Messages {
     //Struct - weighs 16 bytes

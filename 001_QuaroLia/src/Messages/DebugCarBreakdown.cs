@@ -23,12 +23,12 @@ namespace QuaroLia.Messages
 
         public override int GetProtocolId()
         {
-            return (int)F1Network.ProtocolCustom;
+            return (int)ProtocolIds.F1;
         }
 
         public override int GetMessagePayloadType()
         {
-            return (int)F1MessageTypes.DEBUG_CarBreakdown;
+            return (int)F1MessageTypes.DebugCarBreakdown;
         }
 
         public override void Serialize(ByteWriter writer)

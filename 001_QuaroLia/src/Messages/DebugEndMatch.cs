@@ -22,12 +22,12 @@ namespace QuaroLia.Messages
 
         public override int GetMessagePayloadType()
         {
-            return (int)F1MessageTypes.DEBUG_EndMatch;
+            return (int)F1MessageTypes.DebugEndMatch;
         }
 
         public override int GetProtocolId()
         {
-            return (int)F1Network.ProtocolCustom;
+            return (int)ProtocolIds.F1;
         }
 
         public override void Serialize(ByteWriter writer)

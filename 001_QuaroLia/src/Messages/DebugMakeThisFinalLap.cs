@@ -13,12 +13,12 @@ namespace QuaroLia.Messages
 
         public override int GetMessagePayloadType()
         {
-            return (int)F1MessageTypes.DEBUG_MakeThisFinalLap;
+            return (int)F1MessageTypes.DebugMakeThisFinalLap;
         }
 
         public override int GetProtocolId()
         {
-            return (int)F1Network.ProtocolCustom;
+            return (int)ProtocolIds.F1;
         }
 
 

@@ -18,7 +18,7 @@ namespace QuaroLia.Messages
 
         public override int GetProtocolId()
         {
-            return (int)F1Network.ProtocolCustom;
+            return (int)ProtocolIds.F1;
         }
 
 

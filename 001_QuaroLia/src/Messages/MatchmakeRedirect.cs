@@ -7,7 +7,7 @@ namespace QuaroLia.Messages {
     /// </summary>
     public class MatchmakeRedirect : UDPReliableMessageBase {
 
-        public override int GetMessagePayloadType() => (int)F1MessageTypes.MatchmakeRedirect;
+        public override int GetMessagePayloadType() => (int)F1MessageTypes.Redirect;
         public override int GetProtocolId() => F1UDPMessageFactory.c_ProtocolVersion;
         public override void Serialize(ByteWriter writer) { }
         public override void Deserialize(ByteArrayReader reader) { }

@@ -28,7 +28,7 @@ namespace QuaroLia.Messages
 
         public override int GetProtocolId()
         {
-            return (int)F1Network.ProtocolCustom;
+            return (int)ProtocolIds.F1;
         }
 
         public override int GetMessagePayloadType()

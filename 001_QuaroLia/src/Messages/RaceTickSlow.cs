@@ -35,7 +35,7 @@ namespace QuaroLia.Messages
         
         public override int GetProtocolId()
         {
-            return (int) Zalnovia.Core.UDP.ProtocolIds.PUBLIC_EVENTS;
+            return (int) Zalnovia.Core.UDP.ProtocolIds.F1;
         }
 
         public override int GetMessagePayloadType()

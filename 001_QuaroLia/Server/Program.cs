@@ -1,0 +1,26 @@
+using System;
+
+namespace QuaroLia.Server
+{
+    /// <summary>
+    /// Start program: the first argument names the job.
+    /// </summary>
+    public static class Program
+    {
+        public static int Main(string[] args)
+        {
+            string command = args.Length > 0 ? args[0] : "";
+            switch (command)
+            {
+                case "export-qualifying":
+                    QualifyingStatsRunner.ExportQualifyingTimes();
+                    Console.WriteLine("Wrote qualifyingLapTimes.csv");
+                    return 0;
+                default:
+                    Console.WriteLine("Usage: QuaroLiaServer <command>");
+                    Console.WriteLine("  export-qualifying   simulate qualifying on every track in ../JSON and write qualifyingLapTimes.csv");
+                    return 1;
+            }
+        }
+    }
+}
