@@ -54,6 +54,9 @@ namespace QuaroLia
         private HVector2 m_position;
         private float m_yaw;
         private float m_speed;
+        private float m_acceleration;
+        private float m_yawRate;
+        private float m_yawAcceleration;
         private float m_targetSpeed;
         private float m_line = 0.5f;
         private float m_targetLine = 0.5f;
@@ -284,6 +287,8 @@ namespace QuaroLia
             m_stuckTimer = 0f;
             m_pitTimer = 0f;
             m_pitStopDone = false;
+            var box = Layout.TrackPoints.FirstOrDefault(p => p.Type == pitBoxType());
+            m_pitBoxSpan = box != null ? box.FirstSpan : Layout.FirstSpanInPit;
             m_retiredState = ERetiredState.None;
             Retired = false;
             WaitingToBeRemoved = false;
@@ -311,8 +316,6 @@ namespace QuaroLia
 
         private void parkInPitBox()
         {
-            var box = Layout.TrackPoints.FirstOrDefault(p => p.Type == pitBoxType());
-            m_pitBoxSpan = box != null ? box.FirstSpan : Layout.FirstSpanInPit;
             Span span = Layout.GetSpan(m_pitBoxSpan);
             HVector2 forward = -span.Fwd2d;
             placeAt(span.GetPosition2d(0.5f), (float)Math.Atan2(forward.x, forward.y), m_pitBoxSpan);
@@ -389,12 +392,14 @@ namespace QuaroLia
                 return;
             }
 
+            float previousSpeed = m_speed;
             Braking = m_speed > m_targetSpeed;
             if (Braking)
                 m_speed = HMathf.Max(m_targetSpeed, m_speed - brakingDeceleration() * dt);
             else
                 m_speed = HMathf.Min(m_targetSpeed, m_speed + acceleration() * dt);
 
+            m_acceleration = (m_speed - previousSpeed) / dt;
             m_distanceDelta = m_speed * dt;
             m_position += Forward * m_distanceDelta;
             m_damageCooldown -= dt;
@@ -695,8 +700,7 @@ namespace QuaroLia
             }
 
             updateRacingLine();
-            float target = lookAheadSpeed();
-            target = HMathf.Min(target, spanMaxSpeed(Layout.GetSpan(NextSpan), m_surface));
+            float target = HMathf.Min(lookAheadSpeed(), spanLimit(NextSpan, m_surface));
             target = overtakeOrFollow(target);
             if (Retired || (FinishedRace && InPitLane))
                 target = 0f;
@@ -713,7 +717,13 @@ namespace QuaroLia
             Span steerSpan = Layout.GetSpan(m_racingLine.GetSpanIndex(steerIndex));
             HVector2 toTarget = steerSpan.GetPosition2d(steerSpan.ClampLine(m_line, k_carHalfWidth)) - m_position;
             if (toTarget.LengthSquared() > 1e-4f)
-                m_yaw = (float)Math.Atan2(toTarget.x, toTarget.y);
+            {
+                float yaw = (float)Math.Atan2(toTarget.x, toTarget.y);
+                float yawRate = (MathHelpers.WrapYaw(yaw - m_yaw + HMathf.PI) - HMathf.PI) / dt;
+                m_yawAcceleration = (yawRate - m_yawRate) / dt;
+                m_yawRate = yawRate;
+                m_yaw = yaw;
+            }
         }
 
         private bool leavingPit()
@@ -734,16 +744,7 @@ namespace QuaroLia
             for (int i = 0; i < RacingLine.k_length; i++)
             {
                 RacingSpan racingSpan = Layout.CreateRacingSpan(spanIndex);
-                Span span = Layout.GetSpan(spanIndex);
-                float maxSpeed = spanMaxSpeed(span, surface);
-                if (Layout.IsSpanInPitLane(spanIndex))
-                    maxSpeed = HMathf.Min(maxSpeed, Rules.PitLaneMaxSpeed);
-                if (PittingThisLap && spanIndex == m_pitBoxSpan && !m_pitStopDone)
-                    maxSpeed = 0f;
-                if (IsSafetyCar)
-                    maxSpeed = HMathf.Min(maxSpeed, Rules.SafetyCarMaxSpeed);
-                else if (m_race.IsSafetyCarActive && m_isRacing)
-                    maxSpeed = HMathf.Min(maxSpeed, Rules.SafetyCarActiveRaceMaxSpeed);
+                float maxSpeed = spanLimit(spanIndex, surface);
                 racingSpan.MaxSpeed = maxSpeed;
                 racingSpan.Blocked = blockersOn(spanIndex);
                 time += TrackLayout.kSpanSpacing / HMathf.Max(maxSpeed, 1f);
@@ -752,6 +753,23 @@ namespace QuaroLia
                 spanIndex = Layout.getNextSpan(spanIndex, PittingThisLap);
             }
             m_targetLine = m_racingLine.GetLine(3);
+        }
+
+        /// <summary>
+        /// The span's max speed within the pit lane, safety car and pit box limits.
+        /// </summary>
+        private float spanLimit(int spanIndex, WheelSurface surface)
+        {
+            float maxSpeed = spanMaxSpeed(Layout.GetSpan(spanIndex), surface);
+            if (Layout.IsSpanInPitLane(spanIndex))
+                maxSpeed = HMathf.Min(maxSpeed, Rules.PitLaneMaxSpeed);
+            if (PittingThisLap && spanIndex == m_pitBoxSpan && !m_pitStopDone)
+                maxSpeed = 0f;
+            if (IsSafetyCar)
+                maxSpeed = HMathf.Min(maxSpeed, Rules.SafetyCarMaxSpeed);
+            else if (m_race.IsSafetyCarActive && m_isRacing)
+                maxSpeed = HMathf.Min(maxSpeed, Rules.SafetyCarActiveRaceMaxSpeed);
+            return maxSpeed;
         }
 
         private SpanBlockers blockersOn(int spanIndex)
@@ -1217,6 +1235,10 @@ namespace QuaroLia
             return new CarTickAdjunct
             {
                 velocity = Forward * m_speed,
+                acceleration = Forward * m_acceleration,
+                momentum = Forward * m_speed,
+                yaw_momentum = m_yawRate,
+                yaw_acceleration = m_yawAcceleration,
                 pittingThisLap = PittingThisLap,
                 accelerator = Braking ? 0f : 1f,
                 brake = Braking ? 1f : 0f,

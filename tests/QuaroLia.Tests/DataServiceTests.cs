@@ -1,24 +1,14 @@
 using System;
-using System.IO;
 using Xunit;
 
 namespace QuaroLia.Tests
 {
 	public class DataServiceTests
 	{
-		private static string FindJsonFolder()
-		{
-			var dir = new DirectoryInfo(AppContext.BaseDirectory);
-			while (dir != null && !File.Exists(Path.Combine(dir.FullName, "QuaroLia.slnx")))
-				dir = dir.Parent;
-			Assert.NotNull(dir);
-			return Path.Combine(dir.FullName, "001_QuaroLia", "JSON") + "/";
-		}
-
 		[Fact]
 		public void ShippedJsonFilesLoad()
 		{
-			DataService.JSONFolder = FindJsonFolder();
+			TestData.UseShippedJson();
 
 			var rules = DataService.GetRules();
 			Assert.Equal(15, rules.RankScores.Length);

@@ -1,0 +1,263 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using QuaroLia.Messages;
+using QuaroLia.Server;
+using Xunit;
+using Zalnovia.Core.UDP;
+
+namespace QuaroLia.Tests
+{
+	/// <summary>
+	/// Cars, qualifying and the match flow on the shipped track, as the local match joins them.
+	/// </summary>
+	public class RaceTests
+	{
+		private class RecordingClient : IClientNetworkReceiver
+		{
+			public readonly List<UDPMessageBase> Received = new List<UDPMessageBase>();
+
+			public RecordingClient(int playerTeamIndex)
+			{
+				PlayerTeamIndex = playerTeamIndex;
+			}
+
+			public int PlayerTeamIndex { get; }
+
+			public void HandleNetworkMessage(UDPMessageBase request)
+			{
+				Received.Add(request);
+			}
+		}
+
+		private static ServerRace newRace(int aiTeams, out ClientToLocalServerNetworking networking, out RecordingClient[] clients)
+		{
+			TestData.UseShippedJson();
+			ServerRace race = LocalMatch.CreateRace(aiTeams);
+			networking = new ClientToLocalServerNetworking(race);
+			race.ReplaceNetworking(networking);
+			clients = new[] { new RecordingClient(0), new RecordingClient(1) };
+			foreach (var client in clients)
+				networking.AddClient(client);
+			return race;
+		}
+
+		private static void send(ClientToLocalServerNetworking networking, UDPMessageBase message, int playerId)
+		{
+			message.Header = new ZalnoviaUDPProtocolHeader { playerId = (ushort)playerId };
+			networking.SendMessageToServer(message);
+		}
+
+		private static ServerRace startRace(int aiTeams, out ClientToLocalServerNetworking networking, out RecordingClient[] clients, int laps = 3)
+		{
+			ServerRace race = newRace(aiTeams, out networking, out clients);
+			race.LapCount = laps;
+			race.Start();
+			race.ChangeMode(RaceMode.Race);
+			return race;
+		}
+
+		private static bool tickUntil(ServerRace race, Func<bool> condition, int maxTicks = 20000, Action eachTick = null)
+		{
+			for (int i = 0; i < maxTicks && !condition(); i++)
+			{
+				race.UpdateTick();
+				eachTick?.Invoke();
+			}
+			return condition();
+		}
+
+		[Fact]
+		public void LocalMatchReachesStoppingWithTheModesMessagesInOrder()
+		{
+			ServerRace race = newRace(1, out var networking, out var clients);
+			race.Start();
+			send(networking, new QualifyingPlayerLoaded(), 0);
+			send(networking, new QualifyingPlayerLoaded(), 1);
+			var watched = new bool[2];
+
+			Assert.True(tickUntil(race, () => race.GetState() == SimulationInstanceState.Stopping, 20000, () =>
+			{
+				for (int i = 0; i < 2; i++)
+				{
+					if (!watched[i] && clients[i].Received.OfType<QualifyingResults>().Any())
+					{
+						watched[i] = true;
+						send(networking, new QualifyingPlayerFinishedAnim(), i);
+					}
+				}
+			}));
+
+			var expected = new[] { typeof(QualifyingResults), typeof(QualifyingFinishCountdown), typeof(RaceCountDown), typeof(RaceStarted), typeof(RaceTickFast), typeof(CarFinishedLap), typeof(RaceFinished) };
+			foreach (var client in clients)
+			{
+				int at = 0;
+				foreach (var type in expected)
+				{
+					at = client.Received.FindIndex(at, m => m.GetType() == type);
+					Assert.True(at >= 0, type.Name + " missing or out of order");
+				}
+			}
+			Assert.Contains(race.GetWinningTeam(), new[] { 0, 1 });
+		}
+
+		[Fact]
+		public void DisconnectingAPlayerMidRaceSwapsTheTeamToABot()
+		{
+			TestData.UseShippedJson();
+			ServerRace race = LocalMatch.CreateRace(1);
+			race.Start();
+			race.ChangeMode(RaceMode.Race);
+			race.UpdateTick();
+
+			race.Networking.DisconnectPlayer(1);
+			race.UpdateTick();
+
+			Assert.Equal(ECarType.AIBot, race.Cars.GetTeam(1).Type);
+			Assert.Equal(ECarType.Player, race.Cars.GetTeam(0).Type);
+			Assert.Contains(race.GetSessions()[0].GetMessagesToSend(), m => m is PlayerSwappedForBot);
+		}
+
+		[Fact]
+		public void APitRequestTakesTheCarThroughItsBoxOntoTheNewTyres()
+		{
+			ServerRace race = startRace(1, out var networking, out var clients);
+			ServerCar car = race.Cars.GetCar(0, 0);
+			ETyreType newTyres = car.CurrentTyres == ETyreType.Hard ? ETyreType.Soft : ETyreType.Hard;
+
+			send(networking, new SetPitState(0, newTyres), 0);
+			Assert.True(car.PittingThisLap);
+			Assert.True(tickUntil(race, () => car.InPitLane));
+			Assert.True(tickUntil(race, () => !car.InPitLane));
+
+			Assert.Equal(newTyres, car.CurrentTyres);
+			Assert.False(car.PittingThisLap);
+			var change = clients[0].Received.OfType<TyresChangeStart>().Single();
+			Assert.Equal(car.CarIndex, change.m_carIndex);
+			Assert.Equal(newTyres, change.TyreType);
+		}
+
+		[Fact]
+		public void ACarDrivesALapOfTheTrackDistanceThroughThreeSectorsInsideTheWalls()
+		{
+			ServerRace race = startRace(0, out var networking, out var clients);
+			ServerCar car = race.Cars.GetCar(1, 0);
+			TrackLayout layout = race.TrackLayout;
+
+			Assert.True(tickUntil(race, () => car.CurrentLap == 1));
+			float lapStart = car.TrackDistance;
+			int sectorsBefore = clients[0].Received.OfType<CarFinishedSector>().Count(s => s.CarIndex == car.CarIndex);
+			Assert.True(tickUntil(race, () => car.CurrentLap == 2, 20000, () =>
+			{
+				CarTickFast tick = car.GetCarFastTick();
+				Span span = layout.GetSpan(tick.NextSpan);
+				var position = new UnityEngineNetStandard.HVector2(tick.WorldPosX, tick.WorldPosY);
+				Assert.True(span.WallLeft.PointDistance(position) > 0f && span.WallRight.PointDistance(position) > 0f);
+			}));
+
+			Assert.InRange(car.TrackDistance - lapStart, layout.TrackDistance * 0.98f, layout.TrackDistance * 1.02f);
+			var sectors = clients[0].Received.OfType<CarFinishedSector>().Where(s => s.CarIndex == car.CarIndex).Skip(sectorsBefore).ToList();
+			Assert.Equal(new byte[] { 0, 1, 2 }, sectors.Select(s => s.Sector));
+			float lapTime = clients[0].Received.OfType<CarFinishedLap>().Last(l => l.m_carIndex == car.CarIndex).LapTime;
+			Assert.InRange(lapTime, 20f, 60f);
+			Assert.InRange(car.GetCarFastTick().TyreCondition, 1, 126);
+		}
+
+		[Fact]
+		public void SimulatedQualifyingIsFasterForTheStrongerTeamAndSlowerOnSoftsInTheWet()
+		{
+			TestData.UseShippedJson();
+			var dry = new QualifyingStatsRunner(LocalMatch.k_trackName, 1);
+			dry.Run();
+			float[] dryTimes = dry.GetAverageTimes();
+			var wet = new QualifyingStatsRunner(LocalMatch.k_trackName, 1) { TrackWetness = 1f };
+			wet.Run();
+			float[] wetTimes = wet.GetAverageTimes();
+
+			// Best/worst pairs for soft, hard and wet tyres.
+			for (int tyre = 0; tyre < 3; tyre++)
+			{
+				Assert.True(float.IsFinite(dryTimes[tyre * 2 + 1]) && dryTimes[tyre * 2] > 0f);
+				Assert.True(dryTimes[tyre * 2] < dryTimes[tyre * 2 + 1]);
+			}
+			Assert.True(wetTimes[0] > dryTimes[0]);
+			Assert.True(wetTimes[0] / dryTimes[0] > wetTimes[4] / dryTimes[4]);
+		}
+
+		[Fact]
+		public void FakedQualifyingRanksTheStrongerCarAhead()
+		{
+			ServerRace race = newRace(1, out _, out _);
+			race.ChangeMode(RaceMode.Qualifying);
+			race.fakeQualifyingResults();
+			Assert.True(race.haveAllCarsQualified());
+			race.Cars.UpdateQualifyRanks();
+
+			Assert.True(race.Cars.GetCar(1, 0).QualifyingRank < race.Cars.GetCar(0, 0).QualifyingRank);
+			var ranks = race.Cars.Where(c => !c.IsSafetyCar).Select(c => c.QualifyingRank).OrderBy(r => r);
+			Assert.Equal(Enumerable.Range(1, race.Cars.NumCars - 1), ranks);
+		}
+
+		[Fact]
+		public void RetirementsAndTheSafetyCarFollowTheRules()
+		{
+			ServerRace race = startRace(1, out _, out _, 10);
+			ServerCar thirsty = race.Cars.GetCar(0, 0);
+			thirsty.DrivingStyle = EDrivingStyle.Attack;
+			Assert.True(tickUntil(race, () => thirsty.Retired));
+			Assert.Equal(ERetiredState.OutOfFuel, thirsty.GetCarFastTick().RetiredState);
+			Assert.True(thirsty.CurrentLap < race.LapCount);
+
+			// The stopped car brings the safety car out and the field slows behind it.
+			Assert.True(race.IsSafetyCarActive);
+			Assert.True(tickUntil(race, () => race.SafetyCarState == ServerRace.ESafetyCarState.Racing));
+			tickUntil(race, () => false, 300);
+			Assert.All(race.Cars.Where(c => !c.IsSafetyCar && !c.InPitLane), c => Assert.True(c.TrackSpeed <= race.Rules.SafetyCarActiveRaceMaxSpeed * 1.01f));
+
+			ServerCar crashed = race.Cars.GetCar(1, 1);
+			crashed.Crash();
+			Assert.True(crashed.WaitingToBeRemoved);
+			float crashedAt = race.m_elapsedRealTime;
+			Assert.True(tickUntil(race, () => crashed.RemovedFromTrack));
+			Assert.InRange((race.m_elapsedRealTime - crashedAt) * race.RaceTimeScale, race.Rules.TimeToRemoveRetiredCar - 0.2f, race.Rules.TimeToRemoveRetiredCar + 0.2f);
+			Assert.True(tickUntil(race, () => race.SafetyCarState == ServerRace.ESafetyCarState.NotInPlay));
+		}
+
+		[Fact]
+		public void BoostAndTyreChoicesAreRefusedOutsideTheirModes()
+		{
+			TestData.UseShippedJson();
+			var boost = new BoostRaceData { Guid = Guid.NewGuid().ToString(), Owned = 1 };
+			ServerTrackData trackData = DataService.GetTrackData(LocalMatch.k_trackName);
+			var race = new ServerRace(new F1ServerRaceInitializationObject
+			{
+				LiveMatch = true,
+				layout = DataService.GetTrackLayoutByGUID(trackData.trackGuid),
+				weather = trackData.weather,
+				gameRules = DataService.GetRules(),
+				TrackData = trackData,
+				players = new[] { CarStats.MinLoadout(), CarStats.MaxLoadout() },
+				aiTeams = new CarStats[0],
+				boosts = new[] { new[] { boost }, new BoostRaceData[0] },
+				liveries = new CarLiveryData[2],
+				secrets = new string[2],
+			});
+			race.Init();
+			ServerCar car = race.Cars.GetCar(0, 0);
+			var setBoost = new SetBoost(0, new Guid(boost.Guid)) { Header = new ZalnoviaUDPProtocolHeader() };
+			var setTyres = new SetStartingTyres(0, ETyreType.Hard) { Header = new ZalnoviaUDPProtocolHeader() };
+
+			race.ChangeMode(RaceMode.Race);
+			race.HandleNetworkMessage(setBoost);
+			race.HandleNetworkMessage(setTyres);
+			Assert.Null(car.Boost);
+			Assert.NotEqual(ETyreType.Hard, car.CurrentTyres);
+
+			race.ChangeMode(RaceMode.QualifyingEndCountdown);
+			race.HandleNetworkMessage(setBoost);
+			race.HandleNetworkMessage(setTyres);
+			Assert.Same(boost, car.Boost);
+			Assert.Equal(ETyreType.Hard, car.CurrentTyres);
+		}
+	}
+}
