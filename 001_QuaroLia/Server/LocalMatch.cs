@@ -17,12 +17,12 @@ namespace QuaroLia.Server
         private const int k_aiTeams = 3;
 
         /// <summary>
-        /// A non-live race on the shipped track for a weak and a strong player, plus AI teams.
+        /// A non-live race set up on a track for a weak and a strong player, plus AI teams.
         /// </summary>
-        public static ServerRace CreateRace(int aiTeams)
+        public static F1ServerRaceInitializationObject CreateInit(string trackName, int aiTeams)
         {
-            ServerTrackData trackData = DataService.GetTrackData(k_trackName);
-            var init = new F1ServerRaceInitializationObject
+            ServerTrackData trackData = DataService.GetTrackData(trackName);
+            return new F1ServerRaceInitializationObject
             {
                 LiveMatch = false,
                 layout = DataService.GetTrackLayoutByGUID(trackData.trackGuid),
@@ -35,7 +35,14 @@ namespace QuaroLia.Server
                 liveries = new CarLiveryData[2],
                 secrets = new string[2],
             };
-            var race = new ServerRace(init);
+        }
+
+        /// <summary>
+        /// The race CreateInit sets up on the shipped track, initialised.
+        /// </summary>
+        public static ServerRace CreateRace(int aiTeams)
+        {
+            var race = new ServerRace(CreateInit(k_trackName, aiTeams));
             race.Init();
             return race;
         }

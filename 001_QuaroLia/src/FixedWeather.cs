@@ -49,6 +49,7 @@ namespace QuaroLia
                 m_weatherFactors[i] = weatherValue;
 			}
 
+            Advance(0);
             // Rain types start fully wet and dry types start dry.
             m_trackWetness = GetWeather().IsRainy() ? 1.0f : 0.0f;
 			QualifyingWeather = m_weatherType;

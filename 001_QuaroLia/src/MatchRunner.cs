@@ -161,10 +161,10 @@ namespace QuaroLia
         }
 
         /// <summary>
-        /// Steps the simulation by the race's time scale in whole sub-steps, as qualifying does,
-        /// sends the ticks, and ends the race a while after the players have finished.
+        /// One tick of the race simulation: sub-steps by the race's time scale as qualifying does,
+        /// then the weather and the ranks.
         /// </summary>
-        private void updateRace()
+        public void SimulateRaceTick()
         {
             float timeScale = m_race.RaceTimeScale;
             int numIterations = (int)(timeScale + 0.5f);
@@ -183,7 +183,14 @@ namespace QuaroLia
 
             m_race.updateWeather(ServerRace.k_tickRate * timeScale);
             m_race.UpdateRaceRank(ServerRace.k_tickRate);
+        }
 
+        /// <summary>
+        /// Simulates and sends the tick, and ends the race a while after the players have finished.
+        /// </summary>
+        private void updateRace()
+        {
+            SimulateRaceTick();
             m_race.rpcRaceFastTick();
             m_slowTickTimer -= ServerRace.k_tickRate;
             if (m_slowTickTimer <= 0f)

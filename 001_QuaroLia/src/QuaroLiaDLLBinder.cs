@@ -50,7 +50,8 @@ namespace QuaroLia
     public override void BindToName(Type serializedType, out string assemblyName, out string typeName)
     {
       // In this case we are always using the current assembly
-      base.BindToName(serializedType, out assemblyName, out typeName);
+      assemblyName = serializedType.Assembly.FullName;
+      typeName = serializedType.FullName;
       // The prefix check also matches QuaroLiaNetStandard itself.
       if (serializedType.Assembly.FullName.StartsWith("QuaroLia"))
       {

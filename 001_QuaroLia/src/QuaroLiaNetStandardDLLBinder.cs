@@ -57,7 +57,8 @@ namespace QuaroLia
     public override void BindToName(Type serializedType, out string assemblyName, out string typeName)
     {
       // In this case we are always using the current assembly
-      base.BindToName(serializedType, out assemblyName, out typeName);
+      assemblyName = serializedType.Assembly.FullName;
+      typeName = serializedType.FullName;
 
       // Outgoing names are rewritten to QuaroLia, matching what QuaroLiaDLLBinder expects to read.
       if (serializedType.Assembly.FullName.StartsWith("QuaroLiaNetStandard"))

@@ -266,8 +266,11 @@ namespace QuaroLia
             if (CurrentTyres == ETyreType.None)
                 CurrentTyres = ETyreType.Soft;
 
+            // Enough fuel for the race distance from the grid slot, plus the driver's and boost's
+            // extra.
             float boostScale = Boost != null && Boost.RemainingUses > 0 ? k_boostScale : 1f;
-            m_fuel = m_race.LapCount + Rules.GetExtraDriverFuel(1f + Rules.DriverFuelUseScale.Lerp(driverT(m_driver.FuelUse)), boostScale);
+            float lapsToGo = m_race.LapCount + (CurrentLap == 0 ? 1f - LapProgress : -LapProgress);
+            m_fuel = lapsToGo + Rules.GetExtraDriverFuel(1f + Rules.DriverFuelUseScale.Lerp(driverT(m_driver.FuelUse)), boostScale);
         }
 
         private void resetState()

@@ -14,7 +14,10 @@ namespace QuaroLia
     /// </summary>
     public class ServerRESTClient
 	{
-        const string k_url = "http://game-server.example:3000";
+        /// <summary>
+        /// Base address of the web service; a host sets it before the first request.
+        /// </summary>
+        public static string k_url = "http://game-server.example:3000";
         const string k_startMatch = "/service/api/game/startmatch";
         const string k_purchaseBoosts = "/service/api/game/purchaseboosts";
         const string k_endMatch = "/service/api/game/endmatch";

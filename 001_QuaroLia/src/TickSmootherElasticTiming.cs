@@ -178,7 +178,7 @@ namespace QuaroLia
 			for (int i = 0; i < gapLength; i++)
 			{
 				// Get normalized time from start to end
-				float t = i / (float) gapLength;
+				float t = (i + 1) / (float) (gapLength + 1);
 				
 				// Lerp race time
 				float raceTime = HMathf.Lerp(start.RaceTime, end.RaceTime, t);

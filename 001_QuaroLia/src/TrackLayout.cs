@@ -658,11 +658,11 @@ namespace QuaroLia
             HVector3 pos = HVector3.zero;
 
             float segmentDistance = 0.0f;
-            // The walk starts at the segment between points 1 and 2, not at point 0, so distance
-            // is measured from point 1. At least three points are required.
+            // The walk starts at the segment between points 0 and 1, so distance is measured from
+            // point 0.
             int pointIndex = 1;
-            AITrackPoint endTrackPoint = TrackPoints[pointIndex];
-            AITrackPoint startTrackPoint = TrackPoints[pointIndex + 1];
+            AITrackPoint endTrackPoint = TrackPoints[pointIndex - 1];
+            AITrackPoint startTrackPoint = TrackPoints[pointIndex];
 
             //  Add the track point positions
             segmentDistance = HVector3.Distance(startTrackPoint.Position, endTrackPoint.Position);
@@ -700,8 +700,8 @@ namespace QuaroLia
 
             float segmentDistance = 0.0f;
             int pointIndex = 1;
-            AITrackPoint endTrackPoint = TrackPoints[pointIndex];
-            AITrackPoint startTrackPoint = TrackPoints[pointIndex + 1];
+            AITrackPoint endTrackPoint = TrackPoints[pointIndex - 1];
+            AITrackPoint startTrackPoint = TrackPoints[pointIndex];
 
             //  Add the track point positions
             segmentDistance = HVector3.Distance(startTrackPoint.Position, endTrackPoint.Position);

@@ -11,6 +11,7 @@ namespace QuaroLia.Tests
 	/// <summary>
 	/// Cars, qualifying and the match flow on the shipped track, as the local match joins them.
 	/// </summary>
+	[Collection(nameof(ProcessWideState))]
 	public class RaceTests
 	{
 		private class RecordingClient : IClientNetworkReceiver
@@ -228,20 +229,10 @@ namespace QuaroLia.Tests
 		{
 			TestData.UseShippedJson();
 			var boost = new BoostRaceData { Guid = Guid.NewGuid().ToString(), Owned = 1 };
-			ServerTrackData trackData = DataService.GetTrackData(LocalMatch.k_trackName);
-			var race = new ServerRace(new F1ServerRaceInitializationObject
-			{
-				LiveMatch = true,
-				layout = DataService.GetTrackLayoutByGUID(trackData.trackGuid),
-				weather = trackData.weather,
-				gameRules = DataService.GetRules(),
-				TrackData = trackData,
-				players = new[] { CarStats.MinLoadout(), CarStats.MaxLoadout() },
-				aiTeams = new CarStats[0],
-				boosts = new[] { new[] { boost }, new BoostRaceData[0] },
-				liveries = new CarLiveryData[2],
-				secrets = new string[2],
-			});
+			F1ServerRaceInitializationObject init = LocalMatch.CreateInit(LocalMatch.k_trackName, 0);
+			init.LiveMatch = true;
+			init.boosts = new[] { new[] { boost }, new BoostRaceData[0] };
+			var race = new ServerRace(init);
 			race.Init();
 			ServerCar car = race.Cars.GetCar(0, 0);
 			var setBoost = new SetBoost(0, new Guid(boost.Guid)) { Header = new ZalnoviaUDPProtocolHeader() };

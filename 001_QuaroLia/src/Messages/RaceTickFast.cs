@@ -148,6 +148,7 @@ namespace QuaroLia.Messages {
         /// </summary>
         public RaceTickFast WithAdjustments(HVector2[] positionAdjustments = null, float[] yawAdjustments = null) {
             var adjustedTick = Clone() as RaceTickFast;
+            adjustedTick.TickUpdates = (CarTickFast[])TickUpdates.Clone();
             for (int i = 0; i < adjustedTick.TickUpdates.Length; i++) {
                 if (positionAdjustments != null) {
                     if (positionAdjustments.Length != adjustedTick.TickUpdates.Length) {
@@ -172,6 +173,7 @@ namespace QuaroLia.Messages {
         /// </summary>
         public RaceTickFast WithPredictionDataFrom(RaceTickFast otherTickFast) {
             var newTick = Clone() as RaceTickFast;
+            newTick.TickUpdates = (CarTickFast[])TickUpdates.Clone();
             newTick.RaceTime = otherTickFast.RaceTime;
             if(otherTickFast.TickUpdates.Length != newTick.TickUpdates.Length) {
                 throw new ArgumentOutOfRangeException("TickUpdates", $"adjustment length {otherTickFast.TickUpdates.Length} did not match TickUpdates length {TickUpdates.Length}");

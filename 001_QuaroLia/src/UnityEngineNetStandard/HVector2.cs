@@ -40,9 +40,11 @@ namespace UnityEngineNetStandard
 
         public static float Distance(HVector2 a, HVector2 b) => (a - b).Length();
 
+        /// <summary>
+        /// Not clamped: t past 1 carries on along the line, as prediction needs.
+        /// </summary>
         public static HVector2 Lerp(HVector2 a, HVector2 b, float t)
         {
-            t = HMathf.Clamp01(t);
             return new HVector2(a.x + (b.x - a.x) * t, a.y + (b.y - a.y) * t);
         }
 

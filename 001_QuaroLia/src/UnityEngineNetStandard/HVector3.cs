@@ -40,9 +40,11 @@ namespace UnityEngineNetStandard
 
         public static float Distance(HVector3 a, HVector3 b) => (a - b).Length();
 
+        /// <summary>
+        /// Not clamped: t past 1 carries on along the line, as prediction needs.
+        /// </summary>
         public static HVector3 Lerp(HVector3 a, HVector3 b, float t)
         {
-            t = HMathf.Clamp01(t);
             return new HVector3(a.x + (b.x - a.x) * t, a.y + (b.y - a.y) * t, a.z + (b.z - a.z) * t);
         }
 
