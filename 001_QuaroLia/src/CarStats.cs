@@ -75,11 +75,6 @@ namespace QuaroLia
             return GetCarPowerLevel() + GetDriver1PowerLevel() + GetDriver2PowerLevel();
         }
 
-        /// <summary>
-        /// The highest power level a team can have.
-        /// </summary>
-        public static int MaxPowerLevel => MaxLoadout().GetPowerLevel();
-
         public static CarStats MinLoadout()
         {
             return uniform(0, 4.0f);

@@ -139,12 +139,19 @@ namespace QuaroLia.Tests
 
 				Stopwatch watch = Stopwatch.StartNew();
 				bool purchased = false;
+				bool lateTry = false;
 				for (int tick = 0; tick < 20000 && watch.Elapsed.TotalSeconds < 60 && step(); tick++)
 				{
 					if (!purchased && race.Mode == RaceMode.QualifyingEndCountdown)
 					{
 						purchased = true;
 						purchaseBoosts();
+					}
+					// Outside the countdown a purchase is refused before it reaches the web service.
+					if (!lateTry && race.Mode == RaceMode.Race)
+					{
+						lateTry = true;
+						m_clients[1].Session.QueueSendMessage(new PurchaseBoosts(new Guid(WebService.k_singleBoost), 1));
 					}
 				}
 
@@ -172,6 +179,8 @@ namespace QuaroLia.Tests
 				Assert.Empty(m_clients[0].Received.OfType<BoostPurchased>());
 				// Paid: the pack of 3 for 25 of the 40.
 				Assert.Equal(4, m_serve.Boosts[1][0].Owned);
+				Assert.True(lateTry);
+				Assert.Equal(2, m_service.Requests("purchaseboosts").Length);
 				BoostPurchased bought = m_clients[1].Received.OfType<BoostPurchased>().Single();
 				Assert.Equal(new Guid(WebService.k_boostPack), bought.StoreEntryId);
 				Assert.Equal(new Guid(WebService.k_boostId), bought.BoostId);
