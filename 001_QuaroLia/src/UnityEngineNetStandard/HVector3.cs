@@ -52,8 +52,6 @@ namespace UnityEngineNetStandard
 
         public static HVector3 operator -(HVector3 a, HVector3 b) => new HVector3(a.x - b.x, a.y - b.y, a.z - b.z);
 
-        public static HVector3 operator -(HVector3 a) => new HVector3(-a.x, -a.y, -a.z);
-
         public static HVector3 operator *(HVector3 a, float d) => new HVector3(a.x * d, a.y * d, a.z * d);
 
         public static HVector3 operator *(float d, HVector3 a) => new HVector3(a.x * d, a.y * d, a.z * d);
