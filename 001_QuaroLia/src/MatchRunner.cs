@@ -181,7 +181,7 @@ namespace QuaroLia
                 Simulator.RaceUpdate(singleDeltaTime);
             }
 
-            m_race.updateWeather(ServerRace.k_tickRate * timeScale);
+            m_race.updateWeather(ServerRace.k_tickRate);
             m_race.UpdateRaceRank(ServerRace.k_tickRate);
         }
 

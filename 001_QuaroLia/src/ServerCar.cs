@@ -241,6 +241,8 @@ namespace QuaroLia
         {
             resetState();
             parkInPitBox();
+            // Parked, it is a lap down, so no car counts it as ahead.
+            CurrentLap = 0;
         }
 
         /// <summary>
@@ -348,11 +350,25 @@ namespace QuaroLia
         }
 
         /// <summary>
-        /// Moves the car to where a tick has it: position, yaw and spans.
+        /// Moves the car to where a tick has it: position, yaw and spans, and takes the speed, pit
+        /// and race state, tyres and driving style it moves by.
         /// </summary>
         public void MoveTo(CarTickFast tick)
         {
+            NextPitTyres = tick.NextTyres;
+            PittingThisLap = NextPitTyres != ETyreType.None;
             placeAt(new HVector2(tick.WorldPosX, tick.WorldPosY), tick.Yaw, tick.NextSpan);
+            m_speed = m_targetSpeed = new HVector2(tick.VelocityX, tick.VelocityY).Length();
+            PitState = tick.PitState;
+            m_retiredState = tick.RetiredState;
+            Retired = m_retiredState != ERetiredState.None;
+            RemovedFromTrack = m_retiredState == ERetiredState.RemovedFromTrack;
+            WaitingToBeRemoved = Retired && !RemovedFromTrack;
+            FinishedRace = tick.FinishedRace;
+            ComponentBreakdown = tick.ComponentBreakdown;
+            CurrentTyres = tick.CurrentTyres;
+            m_tyreCondition = tick.TyreCondition / 127f;
+            DrivingStyle = tick.DrivingStyle;
         }
 
         #endregion
@@ -686,6 +702,10 @@ namespace QuaroLia
             updateLapAndSectors();
             if (m_parked && !IsQualifying && !(IsSafetyCar && leavingPit()))
                 return;
+            // The safety car goes out on the leader's lap; the pit lane's line puts it a lap on,
+            // ahead of the leader.
+            if (m_parked && IsSafetyCar)
+                CurrentLap = m_race.Cars.GetCarAtRaceRank(1).CurrentLap;
             m_parked = false;
 
             if (m_isRacing)
@@ -736,22 +756,19 @@ namespace QuaroLia
 
         /// <summary>
         /// Fills the racing line with the spans ahead, the route through the pits when pitting,
-        /// and the speed each allows.
+        /// the speed each allows and the sides other cars take.
         /// </summary>
         private void updateRacingLine()
         {
             AITrackWetness wetness = IsQualifying ? m_qualifyingWetness : m_race.Weather.Wetness;
             WheelSurface surface = (WheelSurface)(int)wetness;
             int spanIndex = NextSpan;
-            float time = 0f;
             for (int i = 0; i < RacingLine.k_length; i++)
             {
                 RacingSpan racingSpan = Layout.CreateRacingSpan(spanIndex);
                 float maxSpeed = spanLimit(spanIndex, surface);
                 racingSpan.MaxSpeed = maxSpeed;
                 racingSpan.Blocked = blockersOn(spanIndex);
-                time += TrackLayout.kSpanSpacing / HMathf.Max(maxSpeed, 1f);
-                racingSpan.Time = time;
                 m_racingLine.Set(i, racingSpan);
                 spanIndex = Layout.getNextSpan(spanIndex, PittingThisLap);
             }
@@ -769,7 +786,11 @@ namespace QuaroLia
             if (PittingThisLap && spanIndex == m_pitBoxSpan && !m_pitStopDone)
                 maxSpeed = 0f;
             if (IsSafetyCar)
-                maxSpeed = HMathf.Min(maxSpeed, Rules.SafetyCarMaxSpeed);
+            {
+                // Leaving its box it keeps to the pit lane's limit, to come out ahead of the leader.
+                if (m_race.SafetyCarState == ServerRace.ESafetyCarState.Racing)
+                    maxSpeed = HMathf.Min(maxSpeed, Rules.SafetyCarMaxSpeed);
+            }
             else if (m_race.IsSafetyCarActive && m_isRacing)
                 maxSpeed = HMathf.Min(maxSpeed, Rules.SafetyCarActiveRaceMaxSpeed);
             return maxSpeed;
@@ -812,9 +833,10 @@ namespace QuaroLia
         }
 
         /// <summary>
-        /// With a slower car ahead, the driver passes on the free side if fast enough to (by the
-        /// driver's overtaking skill), else follows at its speed; a car being caught moves across
-        /// to block by its driver's aggressiveness.
+        /// With a slower car ahead, the driver passes on the free side of the span ahead, the side
+        /// away from that car first, if fast enough to (by the driver's overtaking skill), else
+        /// follows at its speed; a car being caught moves across to block by its driver's
+        /// aggressiveness.
         /// </summary>
         private float overtakeOrFollow(float target)
         {
@@ -829,8 +851,12 @@ namespace QuaroLia
                 float fasterKph = (target - ahead.m_speed) / k_kphToMs;
                 float neededKph = Rules.DriverOvertakingSpeedDelta.Lerp(1f - driverT(m_driver.Overtaking));
                 bool stuckBehind = m_speed / k_kphToMs < Rules.AllowInefficientRoutesBelowThisSpeed;
-                if (!ahead.IsSafetyCar && (fasterKph > neededKph || stuckBehind))
-                    m_targetLine = ahead.m_line < 0.5f ? 0.8f : 0.2f;
+                SpanBlockers blocked = m_racingLine.GetBlockers(0);
+                SpanBlockers side = ahead.m_line < 0.5f ? SpanBlockers.Right : SpanBlockers.Left;
+                if ((blocked & side) != 0)
+                    side ^= SpanBlockers.Left | SpanBlockers.Right;
+                if (!ahead.IsSafetyCar && (fasterKph > neededKph || stuckBehind) && (blocked & side) == 0)
+                    m_targetLine = side == SpanBlockers.Left ? 0.2f : 0.8f;
                 else
                     target = HMathf.Min(target, ahead.m_speed);
             }
@@ -904,6 +930,8 @@ namespace QuaroLia
                 onQualifyingLine(lapTime);
                 return;
             }
+            if (IsSafetyCar)
+                CurrentLap++;
             if (!m_isRacing || FinishedRace || Retired)
                 return;
 
@@ -996,6 +1024,8 @@ namespace QuaroLia
         {
             m_targetSpeed = 0f;
             m_speed = 0f;
+            if (PitState == EPitState.Queueing)
+                return;
             m_pitTimer -= dt;
             if (m_pitTimer > 0f)
                 return;
@@ -1011,7 +1041,8 @@ namespace QuaroLia
         }
 
         /// <summary>
-        /// Called each update: starts the stop once a pitting car has come to rest at its box.
+        /// Called each update: starts the stop once a pitting car has come to rest at its box, or
+        /// queues there while its team-mate is serviced in the box they share.
         /// </summary>
         private void checkPitBox()
         {
@@ -1019,11 +1050,17 @@ namespace QuaroLia
                 return;
             if (PrevSpan != m_pitBoxSpan && NextSpan != m_pitBoxSpan)
                 return;
+            if (m_race.Cars.GetTeamCars(TeamIndex).Any(c => c != this && (c.PitState == EPitState.TyreChange || c.PitState == EPitState.Repairing)))
+            {
+                PitState = EPitState.Queueing;
+                return;
+            }
             m_pitStopDone = true;
             if (IsSafetyCar)
             {
                 PittingThisLap = false;
                 m_parked = true;
+                CurrentLap = 0;
                 return;
             }
             float pitTime = m_stats.m_brakes.PitStopTime + m_stats.m_engine.PitStopTime + m_stats.m_gearbox.PitStopTime
@@ -1160,6 +1197,9 @@ namespace QuaroLia
                 times.Clear();
                 times.Add(time);
             }
+            // The car keeps the tyre of its best run, as a simulated qualifying leaves it.
+            float best = BestQualifyingLapTime;
+            CurrentTyres = bestTime(ETyreType.Wet) == best ? ETyreType.Wet : (bestTime(ETyreType.Hard) == best ? ETyreType.Hard : ETyreType.Soft);
             IsQualifying = false;
             HasFinishedQualifyingRuns = true;
         }

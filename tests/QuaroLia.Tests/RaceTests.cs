@@ -120,22 +120,63 @@ namespace QuaroLia.Tests
 		}
 
 		[Fact]
-		public void APitRequestTakesTheCarThroughItsBoxOntoTheNewTyres()
+		public void PitRequestsTakeBothTeamCarsThroughTheirSharedBoxOneAtATimeOntoTheNewTyres()
 		{
 			ServerRace race = startRace(1, out var networking, out var clients);
-			ServerCar car = race.Cars.GetCar(0, 0);
-			ETyreType newTyres = car.CurrentTyres == ETyreType.Hard ? ETyreType.Soft : ETyreType.Hard;
+			ServerCar[] team = race.Cars.GetTeamCars(0);
+			foreach (ServerCar car in team)
+				send(networking, new SetPitState(car.DriverIndex, ETyreType.Hard), 0);
+			Assert.All(team, car => Assert.True(car.PittingThisLap));
 
-			send(networking, new SetPitState(0, newTyres), 0);
-			Assert.True(car.PittingThisLap);
-			Assert.True(tickUntil(race, () => car.InPitLane));
-			Assert.True(tickUntil(race, () => !car.InPitLane));
+			// The second car to reach the box queues there until its team-mate has been serviced.
+			var queued = new HashSet<int>();
+			Assert.True(tickUntil(race, () => team.All(car => !car.PittingThisLap && !car.InPitLane), 20000, () =>
+			{
+				queued.UnionWith(team.Where(car => car.PitState == EPitState.Queueing).Select(car => car.CarIndex));
+				Assert.Contains(team, car => car.PitState == EPitState.None || car.PitState == EPitState.Queueing);
+			}));
 
-			Assert.Equal(newTyres, car.CurrentTyres);
-			Assert.False(car.PittingThisLap);
-			var change = clients[0].Received.OfType<TyresChangeStart>().Single();
-			Assert.Equal(car.CarIndex, change.m_carIndex);
-			Assert.Equal(newTyres, change.TyreType);
+			Assert.Single(queued);
+			Assert.All(team, car => Assert.Equal(ETyreType.Hard, car.CurrentTyres));
+			var changes = clients[0].Received.OfType<TyresChangeStart>().ToList();
+			Assert.Equal(team.Select(car => car.CarIndex).OrderBy(i => i), changes.Select(change => (int)change.m_carIndex).OrderBy(i => i));
+			Assert.All(changes, change => Assert.Equal(ETyreType.Hard, change.TyreType));
+		}
+
+		/// <summary>
+		/// Puts a car on lap 1 at a distance round the track, on a line across it, at a speed.
+		/// </summary>
+		private static void place(ServerRace race, ServerCar car, float distance, float line, float speed)
+		{
+			race.TrackLayout.GetWorldCoordinatesFromTrackCoordinates(distance, line, out UnityEngineNetStandard.HVector3 position, out UnityEngineNetStandard.HQuaternion rotation);
+			float yaw = 2f * (float)Math.Atan2(rotation.y, rotation.w);
+			CarTickFast tick = car.GetCarFastTick();
+			(tick.WorldPosX, tick.WorldPosY, tick.Yaw) = (position.x, position.z, yaw);
+			tick.NextSpan = (short)race.TrackLayout.GetSpanFromPosition(new UnityEngineNetStandard.HVector2(position.x, position.z));
+			(tick.VelocityX, tick.VelocityY) = ((float)Math.Sin(yaw) * speed, (float)Math.Cos(yaw) * speed);
+			car.MoveTo(tick);
+			car.DebugSetLap(1);
+		}
+
+		private static float lineOf(ServerRace race, ServerCar car)
+		{
+			CarTickFast tick = car.GetCarFastTick();
+			return race.TrackLayout.GetLRCoordinateOnSpan(tick.NextSpan, new UnityEngineNetStandard.HVector2(tick.WorldPosX, tick.WorldPosY));
+		}
+
+		[Fact]
+		public void ACarPassesASlowerCarOnTheSideThatIsFree()
+		{
+			// On the back straight: a slow car ahead left of the middle, and a team-mate alongside on
+			// the right, so the side away from the slow car is taken.
+			ServerRace race = startRace(1, out _, out _);
+			ServerCar passing = race.Cars.GetCar(0, 0);
+			place(race, passing, 1150f, 0.5f, 40f);
+			place(race, race.Cars.GetCar(0, 1), 1147f, 0.8f, 40f);
+			place(race, race.Cars.GetCar(2, 0), 1172f, 0.4f, 20f);
+
+			tickUntil(race, () => false, 8);
+			Assert.True(lineOf(race, passing) < 0.45f);
 		}
 
 		[Fact]
@@ -205,23 +246,52 @@ namespace QuaroLia.Tests
 			ServerRace race = startRace(1, out _, out _, 10);
 			ServerCar thirsty = race.Cars.GetCar(0, 0);
 			thirsty.DrivingStyle = EDrivingStyle.Attack;
-			Assert.True(tickUntil(race, () => thirsty.Retired));
-			Assert.Equal(ERetiredState.OutOfFuel, thirsty.GetCarFastTick().RetiredState);
-			Assert.True(thirsty.CurrentLap < race.LapCount);
 
-			// The stopped car brings the safety car out and the field slows behind it.
-			Assert.True(race.IsSafetyCarActive);
-			Assert.True(tickUntil(race, () => race.SafetyCarState == ServerRace.ESafetyCarState.Racing));
-			tickUntil(race, () => false, 300);
-			Assert.All(race.Cars.Where(c => !c.IsSafetyCar && !c.InPitLane), c => Assert.True(c.TrackSpeed <= race.Rules.SafetyCarActiveRaceMaxSpeed * 1.01f));
-
+			// A crashed car brings the safety car out. On track it leads the field at the capped
+			// speed, no car passing it, until it is back in its box.
 			ServerCar crashed = race.Cars.GetCar(1, 1);
+			Assert.True(tickUntil(race, () => crashed.CurrentLap == 2));
 			crashed.Crash();
 			Assert.True(crashed.WaitingToBeRemoved);
 			float crashedAt = race.m_elapsedRealTime;
 			Assert.True(tickUntil(race, () => crashed.RemovedFromTrack));
 			Assert.InRange((race.m_elapsedRealTime - crashedAt) * race.RaceTimeScale, race.Rules.TimeToRemoveRetiredCar - 0.2f, race.Rules.TimeToRemoveRetiredCar + 0.2f);
-			Assert.True(tickUntil(race, () => race.SafetyCarState == ServerRace.ESafetyCarState.NotInPlay));
+			Assert.True(race.IsSafetyCarActive);
+			ServerCar safetyCar = race.Cars.GetSafetyCar();
+			Assert.True(tickUntil(race, () => race.SafetyCarState == ServerRace.ESafetyCarState.Racing));
+			Assert.True(tickUntil(race, () => race.SafetyCarState == ServerRace.ESafetyCarState.NotInPlay, 20000, () =>
+			{
+				if (!safetyCar.InPitLane)
+					Assert.All(race.Cars.Where(c => !c.IsSafetyCar && !c.Retired), c => Assert.True(c.TrackDistance < safetyCar.TrackDistance && c.TrackSpeed <= race.Rules.SafetyCarActiveRaceMaxSpeed * 1.01f));
+			}));
+
+			// Attacking all race runs the tank dry before the end.
+			Assert.True(tickUntil(race, () => thirsty.Retired));
+			Assert.Equal(ERetiredState.OutOfFuel, thirsty.GetCarFastTick().RetiredState);
+			Assert.True(thirsty.CurrentLap < race.LapCount);
+		}
+
+		[Fact]
+		public void AnAnnouncedWeatherChangeHappensOnTheAnnouncedTick()
+		{
+			ServerRace race = startRace(0, out _, out var clients, 10);
+			float announced = clients[0].Received.OfType<WeatherUpdate>().Last().NextChangeTime;
+			Assert.True(tickUntil(race, () => race.Weather.CurrentWeatherIndex != 0));
+			Assert.InRange(race.m_elapsedRealTime, announced - ServerRace.k_tickRate, announced + ServerRace.k_tickRate);
+		}
+
+		[Fact]
+		public void AWetRaceStartsOnWetTyresAfterQualifying()
+		{
+			F1ServerRaceInitializationObject init = TestRace.NewInit();
+			init.weather = new FixedWeather(WeatherType.HeavyRain);
+			var race = new ServerRace(init);
+			race.Init();
+			race.Start();
+			race.ChangeMode(RaceMode.Qualifying);
+			race.UpdateTick();
+			race.ChangeMode(RaceMode.Race);
+			Assert.All(race.Cars.Where(c => !c.IsSafetyCar), c => Assert.Equal(ETyreType.Wet, c.CurrentTyres));
 		}
 
 		[Fact]

@@ -134,6 +134,34 @@ namespace QuaroLia.Tests
 			assertPredictsAndReconciles(race => new TickSmootherSimulated(race));
 		}
 
+		[Fact]
+		public void PredictionKeepsACarThatIsStoppedInItsPitBoxStopped()
+		{
+			// The local race follows the server's, reconciled every tick, while a car pits.
+			var server = new ServerRace(TestRace.NewInit());
+			server.Init();
+			server.ChangeMode(RaceMode.Race);
+			var local = new LocalPredictionRace(TestRace.NewInit());
+			ServerCar car = server.Cars.GetCar(0, 0);
+			car.NextPitTyres = ETyreType.Hard;
+			car.PittingThisLap = true;
+			for (int i = 0; i < 20000 && car.PitState != EPitState.TyreChange; i++)
+			{
+				server.m_matchRunner.SimulateRaceTick();
+				local.ReconcileWithTick(server.GetFastTick());
+				local.UpdateTick();
+			}
+			Assert.Equal(EPitState.TyreChange, car.PitState);
+
+			RaceTickFast stopped = server.GetFastTick();
+			local.ReconcileWithTick(stopped);
+			for (int i = 0; i < 10; i++)
+			{
+				local.UpdateTick();
+			}
+			Assert.True(HVector2.Distance(pos(stopped, car.CarIndex), pos(local.GetFastTick(), car.CarIndex)) < 0.5f);
+		}
+
 		private static void assertPredictsAndReconciles(Func<LocalPredictionRace, ITickSmoother> create)
 		{
 			List<RaceTickFast> stream = TestRace.RaceStream(90, 60);
@@ -146,9 +174,9 @@ namespace QuaroLia.Tests
 			Assert.All(stream, t => Assert.Equal(real[t.Sequence], positions(t)));
 
 			// The local race starts on the grid, far from the server's cars; once it takes in real
-			// ticks each prediction stays close to the real tick it follows.
+			// ticks the prediction one frame on from each stays close to it.
 			Assert.True(HVector2.Distance(pos(played[0]), real[stream[0].Sequence][k_car]) > 50f);
-			List<RaceTickFast> following = played.Take(fed).Where(p => real.ContainsKey(p.Sequence)).ToList();
+			List<RaceTickFast> following = played.Take(fed).Where(p => real.ContainsKey(p.Sequence)).GroupBy(p => p.Sequence).Select(g => g.First()).ToList();
 			Assert.True(following.Count > fed / 2);
 			foreach (RaceTickFast p in following)
 			{
