@@ -222,7 +222,7 @@ namespace QuaroLia
         /// <summary>
         /// Share of the factor range at or above 50. Example: Min 0, Max 100 gives 50.
         /// </summary>
-        public float PercentageChanceOfRain => HMathf.Clamp(k_maxWeather * (MinWeatherFactor - k_factorCloudy) / (MinWeatherFactor - MaxWeatherFactor), 0f, k_maxWeather);
+        public float PercentageChanceOfRain => HMathf.Clamp(k_maxWeather * (MaxWeatherFactor - k_factorCloudy) / (MaxWeatherFactor - MinWeatherFactor), 0f, k_maxWeather);
 
 
         public WeatherType GetWeather() {

@@ -81,11 +81,6 @@ namespace Zalnovia.Core.UDP
 			Write(BitConverter.GetBytes(value));
 		}
 
-		public void Write(int value)
-		{
-			Write(BitConverter.GetBytes(value));
-		}
-
 		public void Write(uint value)
 		{
 			Write(BitConverter.GetBytes(value));

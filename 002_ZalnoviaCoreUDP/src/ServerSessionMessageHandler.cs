@@ -145,6 +145,10 @@ namespace Zalnovia.Core.UDP
 
 		public void RecievePacket(ReceivedPacket packet)
 		{
+			if (isForceDisconnected())
+			{
+				return;
+			}
 			ByteArrayReader reader = new ByteArrayReader();
 			reader.SetBytes(packet.data, packet.length);
 			ZalnoviaUDPProtocolHeader header = new ZalnoviaUDPProtocolHeader();
@@ -228,7 +232,7 @@ namespace Zalnovia.Core.UDP
 			{
 				return true;
 			}
-			byte[] expected = UDPMessageBase.CreateProof(header.sequence, m_sessionInfo.secret, header.serverId);
+			byte[] expected = UDPMessageBase.CreateProof(header.sequence, m_sessionInfo.secret, SessionInfo.serverId);
 			return CryptographicOperations.FixedTimeEquals(header.proof, expected);
 		}
 

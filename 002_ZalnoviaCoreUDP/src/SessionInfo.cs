@@ -158,7 +158,7 @@ namespace Zalnovia.Core.UDP
                     localSequenceHistory |= deltaMask;
                 }
 
-                uint bitMask = 1;
+                uint bitMask = 0;
                 if (sentMessages.ContainsKey(header.ackSequence))
                 {
                     SentMessage previousMessage = sentMessages[header.ackSequence];

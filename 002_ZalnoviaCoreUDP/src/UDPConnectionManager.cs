@@ -64,11 +64,6 @@ namespace Zalnovia.Core.UDP
 			m_instances.Add(instance);
 		}
 
-		public void UnregisterInstance(ISimulationInstance instance)
-		{
-			m_instances.Remove(instance);
-		}
-
 		private IEnumerable<ISessionMessageHandler> sessions()
 		{
 			foreach (ISimulationInstance instance in m_instances)

@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
 using System.Linq;
 using QuaroLia.Messages;
 using QuaroLia.Server;
@@ -117,6 +119,17 @@ namespace QuaroLia.Tests
 			Assert.Equal(ECarType.AIBot, race.Cars.GetTeam(1).Type);
 			Assert.Equal(ECarType.Player, race.Cars.GetTeam(0).Type);
 			Assert.Contains(race.GetSessions()[0].GetMessagesToSend(), m => m is PlayerSwappedForBot);
+
+			// What still arrives from the disconnected player is dropped, so the bot keeps the team.
+			var style = new SetDrivingStyle(0, EDrivingStyle.Attack);
+			style.CreateHeader(new SessionInfo(ProtocolIds.F1, 2, race.GetId(), 1));
+			var writer = new ByteWriter();
+			style.SerializeHeader(writer);
+			style.Serialize(writer);
+			race.GetSessions()[1].RecievePacket(new ReceivedPacket(writer.Data, writer.Count, new System.Net.IPEndPoint(System.Net.IPAddress.Loopback, 9)));
+			race.UpdateTick();
+			Assert.Equal(ECarType.AIBot, race.Cars.GetTeam(1).Type);
+			Assert.NotEqual(EDrivingStyle.Attack, race.Cars.GetCar(1, 0).DrivingStyle);
 		}
 
 		[Fact]
@@ -206,24 +219,44 @@ namespace QuaroLia.Tests
 		}
 
 		[Fact]
-		public void SimulatedQualifyingIsFasterForTheStrongerTeamAndSlowerOnSoftsInTheWet()
+		public void ExportQualifyingWritesEachTracksSimulatedTimes()
 		{
-			TestData.UseShippedJson();
-			var dry = new QualifyingStatsRunner(LocalMatch.k_trackName, 1);
-			dry.Run();
-			float[] dryTimes = dry.GetAverageTimes();
-			var wet = new QualifyingStatsRunner(LocalMatch.k_trackName, 1) { TrackWetness = 1f };
-			wet.Run();
-			float[] wetTimes = wet.GetAverageTimes();
-
-			// Best/worst pairs for soft, hard and wet tyres.
-			for (int tyre = 0; tyre < 3; tyre++)
+			TestData.InTemporaryWorkingDirectory(() =>
 			{
-				Assert.True(float.IsFinite(dryTimes[tyre * 2 + 1]) && dryTimes[tyre * 2] > 0f);
-				Assert.True(dryTimes[tyre * 2] < dryTimes[tyre * 2 + 1]);
+				QualifyingStatsRunner.ExportQualifyingTimes();
+				List<string[]> rows = File.ReadAllLines("qualifyingLapTimes.csv").Skip(1).Select(row => row.Split(',')).ToList();
+				Assert.Equal(Directory.GetFiles("../JSON/ServerTrackData").Select(Path.GetFileNameWithoutExtension), rows.Select(row => row[0]));
+				foreach (float[] times in rows.Select(row => row.Skip(1).Select(cell => float.Parse(cell, CultureInfo.InvariantCulture)).ToArray()))
+				{
+					// Best (the stronger team) and worst per tyre, then the hot and wet ratios: in
+					// the wet softs lose more than wets.
+					Assert.All(new[] { 0, 2, 4 }, best => Assert.True(times[best] > 0f && times[best] < times[best + 1]));
+					Assert.True(times[7] > 1f && times[7] > times[9]);
+				}
+			});
+		}
+
+		[Fact]
+		public void TheLocalJobPlaysAWholeMatchAndPrintsTheResult()
+		{
+			TextWriter console = Console.Out, log = UnityEngine.Debug.Output;
+			var output = new StringWriter();
+			Console.SetOut(output);
+			try
+			{
+				TestData.InTemporaryWorkingDirectory(() => Assert.Equal(0, LocalMatch.Run()));
 			}
-			Assert.True(wetTimes[0] > dryTimes[0]);
-			Assert.True(wetTimes[0] / dryTimes[0] > wetTimes[4] / dryTimes[4]);
+			finally
+			{
+				Console.SetOut(console);
+				UnityEngine.Debug.Output = log;
+			}
+
+			// Every car, two for each player and each of the three AI teams, in race order.
+			string[] lines = output.ToString().Split('\n', StringSplitOptions.RemoveEmptyEntries);
+			IEnumerable<string> result = lines.SkipWhile(line => line != "Race:").Skip(1).TakeWhile(line => line.StartsWith("  "));
+			Assert.Equal(Enumerable.Range(1, 10), result.Select(line => int.Parse(line.Split('.')[0])));
+			Assert.Matches("^Winner: player [01] ", lines.Last());
 		}
 
 		[Fact]

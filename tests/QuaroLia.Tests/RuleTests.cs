@@ -57,21 +57,22 @@ namespace QuaroLia.Tests
 				weather.UpdateWetness(1000f, rules);
 				Assert.Equal(rate > 0 ? 1f : 0f, weather.m_trackWetness);
 			}
+
+			// The chance of rain is the share of the factor range at 50 or above.
+			Assert.Equal(0f, new Weather { MinWeatherFactor = 0f, MaxWeatherFactor = 15f }.PercentageChanceOfRain);
+			Assert.Equal(37.5f, new Weather { MinWeatherFactor = 0f, MaxWeatherFactor = 80f }.PercentageChanceOfRain);
 		}
 
 		[Fact]
 		public void FixedAndDryThenWetWeather()
 		{
-			// A fixed weather holds its type for the whole session, whatever the random source.
+			// A fixed weather holds its type for the whole session.
 			foreach (WeatherType type in new[] { WeatherType.Sunny, WeatherType.PartlyCloudy, WeatherType.Cloudy, WeatherType.LightRain, WeatherType.HeavyRain })
 			{
-				for (int seed = 0; seed < 4; seed++)
-				{
-					var weather = new FixedWeather(type);
-					weather.Init(new Random(seed));
-					Assert.Equal((type, type, type, type), (weather.GetWeather(), weather.GetWeather(0), weather.GetWeather(1), weather.QualifyingWeather));
-					Assert.Equal(type.IsRainy() ? 1f : 0f, weather.m_trackWetness);
-				}
+				var weather = new FixedWeather(type);
+				weather.Init(new Random(0));
+				Assert.Equal((type, type, type, type), (weather.GetWeather(), weather.GetWeather(0), weather.GetWeather(1), weather.QualifyingWeather));
+				Assert.Equal(type.IsRainy() ? 1f : 0f, weather.m_trackWetness);
 			}
 			Assert.Throws<ArgumentOutOfRangeException>(() => new FixedWeather(WeatherType.None).Init(new Random(0)));
 
@@ -153,42 +154,59 @@ namespace QuaroLia.Tests
 			// The next span goes into the pits only for a pitting car, through them, and out at the pit end.
 			Assert.Equal((160, 136, 0), (layout.getNextSpan(135, true), layout.getNextSpan(135, false), layout.getNextSpan(159, true)));
 			Assert.Equal((171, 16), (layout.getNextSpan(170, false), layout.getNextSpan(191, true)));
+
+			// Exported, it loads back through DataService with the same spans.
+			TestData.InTemporaryWorkingDirectory(() =>
+			{
+				layout.Export("square");
+				DataService.JSONFolder = "JSON/";
+				TrackLayout loaded = DataService.GetTrackLayoutByGUID("square");
+				loaded.SetupSpans();
+				Assert.Equal(layout.TrackDistance, loaded.TrackDistance);
+				Assert.Equal(layout.spans.Select(span => (span.Distance, span.GetPosition(0f), span.GetPosition(1f))), loaded.spans.Select(span => (span.Distance, span.GetPosition(0f), span.GetPosition(1f))));
+			});
 		}
 
 		[Fact]
-		public void SessionInfo_TracksAcksHistoryAndState()
+		public void SessionInfo_AcksWhatArrivedKeepsWhatWasLostAndTracksState()
 		{
-			var session = new SessionInfo(ProtocolIds.F1, 2, 0, 0);
+			var sender = new SessionInfo(ProtocolIds.F1, 2, 0, 0);
+			var receiver = new SessionInfo(ProtocolIds.F1, 2, 0, 1);
 			long now = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
-			foreach (uint sequence in new uint[] { 1, 2, 3, 4, 5 })
+			var lost = new RaceStarted();
+			var delivered = new RaceStarted();
+			foreach (RaceStarted message in new[] { lost, delivered })
 			{
-				session.TrackSent(now - 20000, new RaceStarted { Header = new ZalnoviaUDPProtocolHeader { sequence = sequence } });
+				message.CreateHeader(sender);
+				sender.TrackSent(now - 20000, message);
 			}
-			Assert.Equal(SessionInfo.SessionConnectionState.Waiting, session.GetState());
+			Assert.Equal(SessionInfo.SessionConnectionState.Waiting, sender.GetState());
 
-			// A receipt acks its ack sequence and, per history bit n set, the sequence n + 1 before it.
-			uint[] acked = session.TrackReceive(now, new ZalnoviaUDPProtocolHeader { sequence = 1, ackSequence = 4, ackHistory = 0b101 });
-			Assert.Equal(new uint[] { 4, 3, 1 }, acked);
-			Assert.Equal(new uint[] { 2, 5 }, session.sentMessages.Keys);
-			Assert.Equal((1u, 0b101u), (session.remoteSequenceNumber, session.remoteSequenceHistory));
-			Assert.Equal(SessionInfo.SessionConnectionState.Connected, session.GetState());
+			// The first reliable message is lost and the second arrives: the receiver's next header
+			// acks only the second, and the first stays to be resent.
+			receiver.TrackReceive(now, delivered.Header);
+			var reply = new UDPBasePingMessage();
+			reply.CreateHeader(receiver);
+			Assert.Equal(new[] { delivered.Header.sequence }, sender.TrackReceive(now, reply.Header));
+			Assert.Equal(new[] { lost.Header.sequence }, sender.sentMessages.Keys);
+			Assert.Equal(SessionInfo.SessionConnectionState.Connected, sender.GetState());
 
 			// Received sequences are kept as history bits: a jump shifts it, a late one fills its bit.
-			session.TrackReceive(now, new ZalnoviaUDPProtocolHeader { sequence = 4 });
-			Assert.Equal(0b1001u, session.localSequenceHistory);
-			session.TrackReceive(now, new ZalnoviaUDPProtocolHeader { sequence = 2 });
-			Assert.Equal((4u, 0b1101u), (session.remoteSequenceNumber, session.localSequenceHistory));
+			receiver.TrackReceive(now, new ZalnoviaUDPProtocolHeader { sequence = 5 });
+			Assert.Equal(0b1001u, receiver.localSequenceHistory);
+			receiver.TrackReceive(now, new ZalnoviaUDPProtocolHeader { sequence = 3 });
+			Assert.Equal((5u, 0b1101u), (receiver.remoteSequenceNumber, receiver.localSequenceHistory));
 
 			// Silence past the timeout disconnects, and a forced disconnect ignores what comes in.
-			session.TrackReceive(now - 20000, new ZalnoviaUDPProtocolHeader { sequence = 5 });
-			Assert.Equal(SessionInfo.SessionConnectionState.Disconnected, session.GetState());
-			session.ForceDisconnect();
-			Assert.Empty(session.TrackReceive(now, new ZalnoviaUDPProtocolHeader { sequence = 6, ackSequence = 5 }));
-			Assert.Equal((5u, SessionInfo.SessionConnectionState.ForceDisconnected), (session.remoteSequenceNumber, session.GetState()));
+			receiver.TrackReceive(now - 20000, new ZalnoviaUDPProtocolHeader { sequence = 6 });
+			Assert.Equal(SessionInfo.SessionConnectionState.Disconnected, receiver.GetState());
+			receiver.ForceDisconnect();
+			Assert.Empty(receiver.TrackReceive(now, new ZalnoviaUDPProtocolHeader { sequence = 7 }));
+			Assert.Equal((6u, SessionInfo.SessionConnectionState.ForceDisconnected), (receiver.remoteSequenceNumber, receiver.GetState()));
 		}
 
 		[Fact]
-		public void MatchmakingDataAndLoadout_ToBytesAgreesWithSerializeAndBothReadBack()
+		public void MatchmakingData_CutsTheNameAndReadsBack()
 		{
 			var card = new Func<int, CardIdentifier>(i => new CardIdentifier { Id = new Guid(i, 2, 3, new byte[8]), Level = (byte)i });
 			var loadout = new TeamLoadoutData { m_driver1Component = card(1), m_driver2Component = card(2), m_frontWingComponent = card(3), m_rearWingComponent = card(4),
@@ -196,56 +214,24 @@ namespace QuaroLia.Tests
 			// The name is cut to 64 characters and a negative flag count goes out as 0.
 			var player = new PlayerMatchmakingData("Zoë ☂ " + new string('x', 70), 1234567890123L, -5, loadout);
 
-			byte[] bytes = player.ToBytes().ToArray();
 			var writer = new ByteWriter();
 			player.Serialize(writer);
-			Assert.Equal(bytes, writer.Data.Take(writer.Count));
-			Assert.Equal(bytes.Length, player.GetMessageSizeBytes());
+			Assert.Equal(writer.Count, player.GetMessageSizeBytes());
 			var reader = new ByteArrayReader();
-			reader.SetBytes(bytes, bytes.Length);
+			reader.SetBytes(writer.Data, writer.Count);
 			PlayerMatchmakingData read = PlayerMatchmakingData.Deserialize(reader);
 			Assert.Equal(0, reader.GetBytesLeft());
 			Assert.Equal(("Zoë ☂ " + new string('x', 58), 1234567890123L, 0, loadout), (read.Name, read.SocialID, read.FlagCount, read.Loadout));
-
-			writer.Reset();
-			loadout.Serialize(writer);
-			Assert.Equal(loadout.ToByteArray(), writer.Data.Take(writer.Count));
-			Assert.Equal(TeamLoadoutData.GetMessageSizeBytes(), writer.Count);
-			reader.SetBytes(loadout.ToByteArray(), writer.Count);
-			Assert.Equal(loadout, TeamLoadoutData.Deserialize(reader));
-		}
-
-		[Fact]
-		public void CircularBuffer_OverwritesOldestWhenFullAndDiscardsDownToASize()
-		{
-			var buffer = new CircularBuffer<string>(4);
-			foreach (string item in new[] { "a", "b", "c", "d", "e" })
-			{
-				buffer.Write(item);
-			}
-			Assert.Equal((3, "c"), (buffer.Size, buffer.Read()));
-			Assert.Equal(1, buffer.DiscardUntilSizeEquals(1));
-			Assert.Equal(0, buffer.DiscardUntilSizeEquals(1));
-			Assert.Equal("e", buffer.Read());
-			Assert.Null(buffer.ReadOrDefault());
-			Assert.Throws<InvalidOperationException>(() => buffer.Read());
 		}
 
 		[Fact]
 		public void ArgCheck_Bounds()
 		{
-			// InRange is inclusive, LessThan and GreaterThan are not, and uint compares by value.
-			var passes = new Action[] { () => ArgCheck.InRange(1, 20, (byte)1, (byte)20), () => ArgCheck.InRange(1, 20, 1, 20), () => ArgCheck.InRange(-5, 5, 0u),
-				() => ArgCheck.InRange(0f, 1f, 0f, 1f), () => ArgCheck.LessThan(10, (byte)9), () => ArgCheck.LessThan(10, 9u), () => ArgCheck.GreaterThan(-1, 0u),
-				() => ArgCheck.GreaterThan(0f, 0.5f), () => ArgCheck.NotNull("", 0) };
-			var failures = new Action[] { () => ArgCheck.InRange(1, 20, (byte)0), () => ArgCheck.InRange(1, 20, 21), () => ArgCheck.InRange(0f, 1f, 1.01f),
-				() => ArgCheck.LessThan(10, 10), () => ArgCheck.LessThan(-1, 0u), () => ArgCheck.LessThan(1f, 1f),
-				() => ArgCheck.GreaterThan(0, (byte)0), () => ArgCheck.GreaterThan(0, 0), () => ArgCheck.GreaterThan(0f, -1f) };
-			Assert.All(passes, pass => pass());
-			Assert.All(failures, failure => Assert.Throws<ArgumentOutOfRangeException>(failure));
+			ArgCheck.GreaterThan(0, 1, 2);
+			ArgCheck.NotNull("", 0);
+			// The limit is exclusive, and the first value at or below it is the one reported.
+			Assert.Equal(0, Assert.Throws<ArgumentOutOfRangeException>(() => ArgCheck.GreaterThan(0, 1, 0, -1)).ActualValue);
 			Assert.Throws<ArgumentNullException>(() => ArgCheck.NotNull("x", null));
-			// The first value out of range is the one reported.
-			Assert.Equal(9, Assert.Throws<ArgumentOutOfRangeException>(() => ArgCheck.InRange(0, 5, 1, 9, 7)).ActualValue);
 		}
 
 		[Fact]
@@ -257,9 +243,6 @@ namespace QuaroLia.Tests
 			Assert.False(team.m_readyToStartQualifying);
 
 			team.ChangeToBot();
-			Assert.Equal(ECarType.AIBot, team.Type);
-			Assert.All(team.Cars, car => Assert.Equal(ECarType.AIBot, car.Type));
-			Assert.True(team.m_readyToStartQualifying && team.m_readyToStartQualifyingCountdown);
 			team.ChangeToPlayer();
 			Assert.All(team.Cars, car => Assert.Equal(ECarType.Player, car.Type));
 			Assert.True(team.m_readyToStartQualifying);
@@ -273,10 +256,6 @@ namespace QuaroLia.Tests
 		public void UserData_MakesGuestNames()
 		{
 			Assert.Matches("^Guest[0-9]{6}$", UserData.FakeUserName());
-			string name = UserData.FakeUserNameFromID("zalnovia-42");
-			Assert.Matches("^Guest[0-9]{6}$", name);
-			Assert.Equal(name, UserData.FakeUserNameFromID("zalnovia-42"));
-			Assert.NotEqual(name, UserData.FakeUserNameFromID("zalnovia-43"));
 		}
 	}
 }

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Linq;
 using System.Net;
 using System.Threading;
 using Xunit;
@@ -64,12 +65,18 @@ namespace QuaroLia.Tests
 		}
 
 		/// <summary>
-		/// The first (and only) message sender has queued, as a received datagram.
+		/// The first (and only) message sender has queued, as a received datagram; with serverId,
+		/// as sent by that server, its proof made with that id.
 		/// </summary>
-		private static ReceivedPacket datagram(ServerSessionMessageHandler sender)
+		private static ReceivedPacket datagram(ServerSessionMessageHandler sender, string serverId = null)
 		{
 			sender.QueueSendMessage(new TestMessage { value = 42 });
 			UDPMessageBase message = sender.GetMessagesToSend()[0];
+			if (serverId != null)
+			{
+				message.Header.serverId = serverId.ToCharArray();
+				message.Header.proof = UDPMessageBase.CreateProof(message.Header.sequence, sender.GetSessionInfo().secret, message.Header.serverId);
+			}
 			ByteWriter writer = new ByteWriter();
 			message.SerializeHeader(writer);
 			message.Serialize(writer);
@@ -91,9 +98,11 @@ namespace QuaroLia.Tests
 				serverManager.RegisterInstance(new Instance(server));
 				client.GetSessionInfo().remoteAddress = new IPEndPoint(IPAddress.Loopback, serverManager.Port);
 
-				MessageHandle handle = client.QueueSendMessageWithHandle(new TestMessage { value = 42 });
+				// The first message is lost and the second delivered; the first is still resent.
+				MessageHandle handle = client.QueueSendMessageWithHandle(new TestMessage { value = 41 });
 				Stopwatch watch = Stopwatch.StartNew();
 				client.GetMessagesToSend(); // taken for sending but lost
+				client.QueueSendMessage(new TestMessage { value = 42 });
 				List<UDPMessageBase> received = new List<UDPMessageBase>();
 				while (!handle.IsConfirmed && watch.ElapsedMilliseconds < 3000)
 				{
@@ -107,7 +116,7 @@ namespace QuaroLia.Tests
 
 				Assert.True(handle.IsConfirmed);
 				Assert.True(watch.ElapsedMilliseconds >= 50);
-				Assert.Equal(42u, Assert.IsType<TestMessage>(Assert.Single(received)).value);
+				Assert.Equal(new uint[] { 42, 41 }, received.Select(message => Assert.IsType<TestMessage>(message).value));
 			}
 			finally
 			{
@@ -117,13 +126,15 @@ namespace QuaroLia.Tests
 		}
 
 		[Fact]
-		public void MessageWithWrongProofIsRefused()
+		public void MessageWithAnotherSecretsOrServersProofIsRefused()
 		{
-			ReceivedPacket packet = datagram(session(Guid.NewGuid().ToString()));
-			ServerSessionMessageHandler receiver = session(s_secret);
-			receiver.RecievePacket(packet);
-			Assert.Empty(receiver.GetReceivedMessages());
-			Assert.Null(receiver.GetSessionInfo().remoteAddress);
+			foreach (ReceivedPacket packet in new[] { datagram(session(Guid.NewGuid().ToString())), datagram(session(s_secret), "SERVER02") })
+			{
+				ServerSessionMessageHandler receiver = session(s_secret);
+				receiver.RecievePacket(packet);
+				Assert.Empty(receiver.GetReceivedMessages());
+				Assert.Null(receiver.GetSessionInfo().remoteAddress);
+			}
 		}
 
 		[Fact]
