@@ -17,20 +17,20 @@ namespace QuaroLia
   public class QuaroLiaDLLBinder : SerializationBinder
   {
     /// <summary>
-    /// Maps the two List types that need explicit handling straight to local types; every other
-    /// name is resolved by name plus assembly.
+    /// Maps the two List types the NetStandard side writes, whose generic argument names its own
+    /// assembly, straight to local types; every other name is resolved by name plus assembly.
     /// </summary>
     public override Type BindToType(string assemblyName, string typeName)
     {
       Type typeToDeserialize = null;
 
       if (typeName.Equals(
-        "System.Collections.Generic.List`1[[QuaroLia.Span, QuaroLia, Version=0.0.0.0, Culture=neutral, PublicKeyToken=null]]"))
+        "System.Collections.Generic.List`1[[QuaroLia.Span, QuaroLiaNetStandard, Version=0.0.0.0, Culture=neutral, PublicKeyToken=null]]"))
       {
         typeToDeserialize = typeof(List<Span>);
       }
       else if (typeName.Equals(
-        "System.Collections.Generic.List`1[[QuaroLia.AITrackPoint, QuaroLia, Version=0.0.0.0, Culture=neutral, PublicKeyToken=null]]"))
+        "System.Collections.Generic.List`1[[QuaroLia.AITrackPoint, QuaroLiaNetStandard, Version=0.0.0.0, Culture=neutral, PublicKeyToken=null]]"))
       {
         typeToDeserialize = typeof(List<AITrackPoint>);
       }

@@ -43,8 +43,8 @@ namespace QuaroLia
             int rankToFix = 0;
             ServerCar otherCar = null;
 
-            // Find untaken race rank
-            for(int i=0;i<NumCars;i++)
+            // Find untaken race rank, up to the number of competing cars
+            for(int i=0;i<=m_cars.Count(c => !c.IsSafetyCar);i++)
             {
                 int numAssigned = m_cars.Count(c => c.RaceRank == i);
                 if (numAssigned == 0)
@@ -98,7 +98,8 @@ namespace QuaroLia
                 int carDistanceCheckpoint = HMathf.FloorToInt(car.TrackDistance / distanceCheckpoints);
                 if (carDistanceCheckpoint < predictedGapTimesCount && carDistanceCheckpoint > 0)
                 {
-                    float storedTime = gapTimes[carDistanceCheckpoint];
+                    // Index c holds the time the leader reached checkpoint c + 1.
+                    float storedTime = gapTimes[carDistanceCheckpoint - 1];
                     float latestTime = gapTimes[gapTimes.Count - 1];
                     // The gap is the latest checkpoint time minus the time stored for the
                     // checkpoint this car has reached.

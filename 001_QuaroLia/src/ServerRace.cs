@@ -991,13 +991,13 @@ namespace QuaroLia
                 TrackData.worstWetTime, TrackData.bestWetTime
             };
 
-            // The ratio maps the current temperature onto the range from cold to hot, clamped to
-            // between 0 and 1. Example: cold 10, hot 40 and current 25 give 0.5, so with
+            // The ratio maps the qualifying temperature onto the range from cold to hot, clamped to
+            // between 0 and 1. Example: cold 10, hot 40 and qualifying 25 give 0.5, so with
             // FakeHotLapMultiplier 1.1 every time is multiplied by 1.05. At 5 or at 50 the ratio
             // clamps to 0 or 1. HotTyreTemperature must differ from ColdTyreTemperature, or this
             // divides by zero.
             var temperatureRange = Rules.HotTyreTemperature - Rules.ColdTyreTemperature;
-            var temperatureIncreaseRatio = HMathf.Clamp01((Weather.CurrentTemperature - Rules.ColdTyreTemperature) / temperatureRange);
+            var temperatureIncreaseRatio = HMathf.Clamp01((Weather.QualifyingTemperature - Rules.ColdTyreTemperature) / temperatureRange);
             var temperatureMultiplierMax = Rules.FakeHotLapMultiplier;
             var softWetMultiplierMax = Rules.FakeSoftWetLapMultiplier;
             var hardWetMultiplierMax = Rules.FakeHardWetMultiplier;
@@ -1018,7 +1018,8 @@ namespace QuaroLia
                 // on a wet track, apply the wet multipliers as well.
                 if (Weather.QualifyingWetness == AITrackWetness.Wet)
                 {
-                    switch (i % 3)
+                    // Two entries, worst then best, for each tyre in turn.
+                    switch (i / 2)
                     {
                         case 0: timeRanges[i] *= softWetMultiplierMax; break;
                         
@@ -1327,7 +1328,7 @@ namespace QuaroLia
                     else
                     {
                         // A failed request with no "errorCode" key is logged as error code 0.
-                        int errorCode = response.ContainsKey("errorCode") == true ? ( int )response["errorCode"] : 0;
+                        int errorCode = response.ContainsKey("errorCode") == true ? Convert.ToInt32( response["errorCode"] ) : 0;
                         HDebug.Log( "[ServerRace] - Client tried to purchase boosts with the guid '" + storeEntryGuid + "', but it failed with errorCode '" + errorCode + "'." );
                         // A failed purchase gives the slot back, so the client can retry with the
                         // same PurchaseIndex and have it accepted.
@@ -1766,17 +1767,16 @@ namespace QuaroLia
         /// </summary>
         public virtual void Stop()
         {
-            // Stop is called again on every tick once the match is over. Results are reported only
-            // on the first call, while RaceFinished is resent on every call until the timeout runs
-            // out.
+            // Stop is called again on every tick once the match is over. Results are reported once,
+            // on the first call that finds no other request pending, while RaceFinished is resent
+            // on every call until the timeout runs out.
             try
             {
                 if (!m_reportedResults)
                 {
                     m_winningTeam = GetWinningTeam();
                     HDebug.LogFormat("Player {0} Wins!", m_winningTeam);
-                    reportMatchResult(m_winningTeam,onRaceEndReported);
-                    m_reportedResults = true;
+                    m_reportedResults = reportMatchResult(m_winningTeam,onRaceEndReported);
                 }
 
                 // write out the final game over result
@@ -1799,22 +1799,23 @@ namespace QuaroLia
             }
         }
         
-        private void reportMatchResult(int winningTeam, Action<bool, IDictionary<string, object>> callback)
+        /// <summary>
+        /// False while an earlier request is still pending, so the result is sent on a later call.
+        /// </summary>
+        private bool reportMatchResult(int winningTeam, Action<bool, IDictionary<string, object>> callback)
         {
             // For non-live matches the callback runs straight away, with no web request.
             if (!LiveMatch)
             {
                 callback(true, null);
-                return;
+                return true;
             }
             
             if (m_restClient == null)
                 m_restClient = new ServerRESTClient(ServiceToken);
 
-            // While an earlier request is still pending, the result is not sent at all, yet Stop
-            // still marks the results as reported.
             if (m_restClient.IsWaiting)
-                return;
+                return false;
             
             var rawScores = new object[2];
             var boostGuidArray = new List<object>[2];
@@ -1860,6 +1861,7 @@ namespace QuaroLia
             }
             
             m_restClient.EndRace( m_series, winningTeam, boostGuidArray, boostUseArray, rawScores, forfeitedPlayers, playerSocialIDs, callback );
+            return true;
         }
         
         /// <summary>

@@ -49,7 +49,7 @@ namespace QuaroLia
         /// Fire-and-forget: starts the request but reports success to the callback at once, without
         /// reading the response, so the callback never sees a server error.
         /// </summary>
-        void send(string endpoint, object obj)
+        void send(string endpoint, object obj, Action<bool, IDictionary<string, object>> callback)
         {
             HDebug.Log("[ServerRESTClient] - Sending RESTful message to " + k_url + endpoint);
 
@@ -57,6 +57,8 @@ namespace QuaroLia
             {
                 throw new Exception("Multiple concurrent requests not supported");
             }
+            // Stored only once no request is in flight, because finish reads m_callback.
+            m_callback = callback;
 
             string json = JsonConvert.SerializeObject(obj);
             HDebug.Log("[ServerRESTClient] - Payload: " + json);
@@ -64,7 +66,13 @@ namespace QuaroLia
             m_request = createRequest(endpoint, json);
             if (m_request != null)
             {
-                m_request.GetResponseAsync();
+                m_request.GetResponseAsync().ContinueWith(task =>
+                {
+                    // Disposing the response releases its connection; an error status arrives as
+                    // a WebException that holds the response.
+                    WebResponse response = task.Status == TaskStatus.RanToCompletion ? task.Result : (task.Exception?.InnerException as WebException)?.Response;
+                    response?.Dispose();
+                });
             }
             // Also runs when createRequest returned null, after it already called finish(false),
             // so the callback was cleared and this second finish reaches no callback.
@@ -73,9 +81,9 @@ namespace QuaroLia
 
         /// <summary>
         /// Unlike send, reports the outcome only when the response arrives, through handleResponse
-        /// or the WebException path.
+        /// or awaitResponse's failure paths.
         /// </summary>
-        void sendAndAwait(string endpoint, object obj)
+        void sendAndAwait(string endpoint, object obj, Action<bool, IDictionary<string, object>> callback)
 		{
 			HDebug.Log("[ServerRESTClient] - Sending RESTful message to " + k_url + endpoint);
 
@@ -83,6 +91,7 @@ namespace QuaroLia
 			{
 				throw new Exception("Multiple concurrent requests not supported");
 			}
+			m_callback = callback;
 
 			string json = JsonConvert.SerializeObject(obj);
 			HDebug.Log("[ServerRESTClient] - Payload: " + json);
@@ -97,8 +106,8 @@ namespace QuaroLia
 		}
 
         /// <summary>
-        /// async void, so an exception other than WebException (for example from handleResponse) is
-        /// not caught here and does not reach the caller.
+        /// async void, so every failure is finished here: a response that can't be read (for
+        /// example a body that is not a JSON object) is reported like a transport failure.
         /// </summary>
         async void awaitResponse()
         {
@@ -116,6 +125,11 @@ namespace QuaroLia
                 // Non-2xx statuses land here as well, because GetResponseAsync throws WebException
                 // for them, so handleResponse sees only successful statuses.
                 finish(false, parseWebException(ex));
+            }
+            catch (Exception ex)
+            {
+                Console.WriteLine(String.Format("[ServerRESTClient] - {0} {1}", m_request.Address, ex.Message));
+                finish(false, new Dictionary<string, object> { { "error", ex.Message } });
             }
         }
 
@@ -140,14 +154,13 @@ namespace QuaroLia
             request.Method = "POST"; 
             request.Headers["Authorization"] = "Bearer " + m_token;
             request.ContentType = "application/json";
-            // Sets a character count, which equals the ASCII byte count only while the JSON has no
-            // non-ASCII characters.
-            request.ContentLength = json.Length;
+            // The length in bytes of the UTF-8 body, which is written without a byte order mark.
+            request.ContentLength = Encoding.UTF8.GetByteCount(json);
             request.Timeout = k_timeout;
 
             try
             {
-                StreamWriter writer = new StreamWriter(request.GetRequestStream(), Encoding.ASCII);
+                StreamWriter writer = new StreamWriter(request.GetRequestStream(), new UTF8Encoding(false));
                 writer.Write(json);
                 writer.Close();
             }
@@ -169,17 +182,11 @@ namespace QuaroLia
             {
                 series = series
             };
-            // The callback is stored before send, because finish reads m_callback.
-            m_callback = callback;
-			send(k_startMatch, obj);
+			send(k_startMatch, obj, callback);
 		}
 
         public void PurchaseBoosts(int playerIndex, Guid storeEntryGuid, Action<bool, IDictionary<string, object>> callback)
         {
-            // Set before validation, so after a throw the callback stays stored and the next
-            // request's finish still uses it unless replaced.
-            m_callback = callback;
-
             if (playerIndex < 0)
             {
                 throw new ArgumentOutOfRangeException("playerIndex", playerIndex, "Must be >= 0");
@@ -199,13 +206,11 @@ namespace QuaroLia
                 storeEntryGuid = guid
             };
 
-            sendAndAwait(k_purchaseBoosts, obj);
+            sendAndAwait(k_purchaseBoosts, obj, callback);
         }
 
 		public void EndRace(int seriesIndex, int winnerIndex, object[] boostsEquipped, object[] boostsUsed, object[] scores, object[] forfeits, object[] socialIDs, Action<bool, IDictionary<string, object>> callback)
         {
-            m_callback = callback;
-
             if (boostsEquipped == null)
             {
                 throw new ArgumentNullException("boostsEquipped");
@@ -234,13 +239,11 @@ namespace QuaroLia
 				socialIDs = socialIDs
 			};
 	
-            send(k_endMatch, obj);
+            send(k_endMatch, obj, callback);
         }
 
         public void ForfeitRace(int seriesIndex, int forfeitIndex, object[] boostsEquipped, object[] boostsUsed, Action<bool, IDictionary<string, object>> callback)
         {
-            m_callback = callback;
-
             if (boostsEquipped == null)
             {
                 throw new ArgumentNullException("boostsEquipped");
@@ -259,12 +262,12 @@ namespace QuaroLia
                 boostsUsed = boostsUsed
             };
 
-            send(k_forfeitMatch, obj);
+            send(k_forfeitMatch, obj, callback);
         }
 
         /// <summary>
-        /// The body is parsed as a JSON object; a non-object body or a parse failure throws out of
-        /// the async void caller.
+        /// The body is parsed as a JSON object, an empty body as an empty one; a non-object body
+        /// or a parse failure throws to awaitResponse, which reports it as a failure.
         /// </summary>
         void handleResponse(WebResponse result)
         {
@@ -285,7 +288,7 @@ namespace QuaroLia
             IDictionary<string, object> response;
             try
             {
-                response = JsonConvert.DeserializeObject<IDictionary<string, object>>(responseData);
+                response = JsonConvert.DeserializeObject<IDictionary<string, object>>(responseData) ?? new Dictionary<string, object>();
             }
             catch (Exception ex)
             {
@@ -327,10 +330,8 @@ namespace QuaroLia
 
 				if (response.ContainsKey("errorCode"))
 				{
-					// This unboxes as int: it works for parseWebException values, but a JSON
-					// number deserialized by Newtonsoft comes back as long, and this cast would
-					// throw.
-					rCode = (int)response["errorCode"];
+					// An int from parseWebException, or a long from a JSON body.
+					rCode = Convert.ToInt32(response["errorCode"]);
 				}
 
                 if (response.ContainsKey("error"))

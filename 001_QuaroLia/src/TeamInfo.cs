@@ -84,6 +84,10 @@ public class TeamInfo
     {
         switch (team)
         {
+            case QuaroLia.Team.Player:
+                return "Player";
+            case QuaroLia.Team.Rival:
+                return "Rival";
             case QuaroLia.Team.Mercedes:
                 return "Mercedes-AMG Petronas";
             case QuaroLia.Team.Ferrari:

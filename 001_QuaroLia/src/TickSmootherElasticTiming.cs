@@ -121,15 +121,12 @@ namespace QuaroLia
 			
 			int tickSequenceInterval = (int)(tickSequence - m_highestSequence);
 
-			// Updated before the check, so an old tick lowers the high-water mark and the next
-			// newer tick looks like a gap.
-			m_highestSequence = tickSequence;
-			
-			// Duplicates and out-of-order ticks are dropped.
+			// Duplicates and out-of-order ticks are dropped, leaving the high-water mark where it is.
 			if (tickSequenceInterval <= 0)
 			{
 				return;
 			}
+			m_highestSequence = tickSequence;
 
 			// We should drop packets if we have too many ticks queued up
 			while (m_tickBuffer.Size >= k_maxBufferLength)

@@ -135,9 +135,9 @@ namespace QuaroLia
             }
             PrevFactor = GetFactor(0);
             NextFactor = GetFactor(1);
-            // RateOfChange is applied both to the time step and to this blend fraction. Example:
-            // time 30, period 60, rate 1 gives halfway between the two factors.
-            CurrentFactor = HMathf.Lerp(PrevFactor, NextFactor, HMathf.Clamp01(m_currentTime / m_currentFrequency * RateOfChange));
+            // RateOfChange is already in the time step. Example: time 30, period 60 gives halfway
+            // between the two factors.
+            CurrentFactor = HMathf.Lerp(PrevFactor, NextFactor, HMathf.Clamp01(m_currentTime / m_currentFrequency));
             CurrentWeatherFactorNormalised = HMathf.InverseLerp(MinWeatherFactor, MaxWeatherFactor, CurrentFactor);
             CurrentTemperature = getTemperatureFromNormalisedFactor(CurrentWeatherFactorNormalised);
             CurrentTemperatureNormalisedToGlobal = HMathf.InverseLerp(k_minTemperature, k_maxTemperature, CurrentTemperature);
@@ -169,9 +169,8 @@ namespace QuaroLia
         }
 
         private float GetFactor(int weatherIndex) {
-            // Clamping means a lookahead past the end of the table repeats the last factor rather
-            // than wrapping.
-            return m_weatherFactors[HMathf.Clamp(m_factorIndex + weatherIndex, 0, m_weatherFactors.Length - 1)];
+            // A lookahead past the end of the table wraps to its start, as Advance does.
+            return m_weatherFactors[(m_factorIndex + weatherIndex) % m_weatherFactors.Length];
         }
 
         private float normaliseFactor(float factor) => HMathf.InverseLerp(MinWeatherFactor, MaxWeatherFactor, factor);

@@ -53,6 +53,7 @@ namespace Zalnovia.Core.UDP
 			this.version = version;
 			this.sessionID = sessionID;
 			this.playerId = playerId;
+			keepDebugStats = debug;
 		}
 
 		public void SetSecret(string secret)
@@ -75,7 +76,7 @@ namespace Zalnovia.Core.UDP
 				return SessionConnectionState.ForceDisconnected;
 			}
 			long n = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
-			if (timeLastSent + timeoutMilliseconds < n && remoteSequenceNumber == 0)
+			if ((timeLastSent == 0 || timeLastSent + timeoutMilliseconds >= n) && remoteSequenceNumber == 0)
 			{
 				return SessionConnectionState.Waiting;
 			}

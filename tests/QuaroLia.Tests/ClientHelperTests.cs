@@ -113,12 +113,11 @@ namespace QuaroLia.Tests
 				Assert.Equal(AITrackPoint.EType.Grid1, Assert.Single(Assert.IsType<List<AITrackPoint>>(copy.Points)).Type);
 			}
 
-			// The list names each side writes, and the client's UnityEngineNetStandard names, map to
-			// the local types.
+			// The list names the NetStandard side writes, whose generic argument names its own
+			// assembly, and the client's UnityEngineNetStandard names, map to the local types.
 			const string list = "System.Collections.Generic.List`1[[QuaroLia.{0}, {1}]]";
-			const string quaroLia = "QuaroLia, Version=0.0.0.0, Culture=neutral, PublicKeyToken=null";
-			Assert.Equal(typeof(List<Span>), server.BindToType("mscorlib", string.Format(list, "Span", quaroLia)));
-			Assert.Equal(typeof(List<AITrackPoint>), server.BindToType("mscorlib", string.Format(list, "AITrackPoint", quaroLia)));
+			Assert.Equal(typeof(List<Span>), server.BindToType("mscorlib", string.Format(list, "Span", k_netStandard)));
+			Assert.Equal(typeof(List<AITrackPoint>), server.BindToType("mscorlib", string.Format(list, "AITrackPoint", k_netStandard)));
 			Assert.Equal(typeof(List<Span>), client.BindToType("mscorlib", string.Format(list, "Span", k_netStandard)));
 			Assert.Equal(typeof(List<AITrackPoint>), client.BindToType("mscorlib", string.Format(list, "AITrackPoint", k_netStandard)));
 			Assert.Equal(typeof(HVector2), client.BindToType("UnityEngineNetStandard, Version=1.0.0.0, Culture=neutral, PublicKeyToken=null", "UnityEngineNetStandard.HVector2"));

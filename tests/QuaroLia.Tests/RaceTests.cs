@@ -271,6 +271,41 @@ namespace QuaroLia.Tests
 			Assert.True(race.Cars.GetCar(1, 0).QualifyingRank < race.Cars.GetCar(0, 0).QualifyingRank);
 			var ranks = race.Cars.Where(c => !c.IsSafetyCar).Select(c => c.QualifyingRank).OrderBy(r => r);
 			Assert.Equal(Enumerable.Range(1, race.Cars.NumCars - 1), ranks);
+
+			// On a wet track each tyre's times take that tyre's wet multiplier. Oval Park's soft and
+			// wet base times are within 0.1% of each other, so a car's soft time over its wet time is
+			// the ratio of the two multipliers, give or take the 0.5% spread.
+			F1ServerRaceInitializationObject init = TestRace.NewInit();
+			init.weather = new FixedWeather(WeatherType.HeavyRain);
+			var wet = new ServerRace(init);
+			wet.Init();
+			wet.fakeQualifyingResults();
+			float ratio = wet.Rules.FakeSoftWetLapMultiplier / wet.Rules.FakeWetWetMultiplier;
+			Assert.All(wet.Cars.Where(c => !c.IsSafetyCar), car => Assert.InRange(car.GetQualifyingTimes(ETyreType.Soft)[0] / car.GetQualifyingTimes(ETyreType.Wet)[0], ratio * 0.99f, ratio * 1.01f));
+		}
+
+		[Fact]
+		public void GapTimeIsHowLongAgoTheLeaderPassedTheCarsCheckpoint()
+		{
+			ServerRace race = newRace(0, out _, out _);
+			ServerCar[] cars = race.Cars.Where(c => !c.IsSafetyCar).ToArray();
+			foreach (ServerCar car in cars)
+			{
+				car.DebugSetLap(1);
+				car.DebugSetTrackDistance(1f);
+			}
+			// Checkpoints are 5 m apart: the leader reaches checkpoint k at time k.
+			for (int k = 1; k <= 4; k++)
+			{
+				cars[0].DebugSetTrackDistance(5f * k + 1f);
+				race.Cars.MarkGapTimes(k);
+			}
+			cars[1].DebugSetTrackDistance(16f);
+			cars[2].DebugSetTrackDistance(11f);
+			race.Cars.UpdateGapTimes();
+			Assert.Equal((0f, 1f, 2f, 0f), (cars[0].GapTime, cars[1].GapTime, cars[2].GapTime, cars[3].GapTime));
+			// The players' teams have a name as the other teams do.
+			Assert.Equal("Player", race.Cars.GetTeam(0).Name);
 		}
 
 		[Fact]

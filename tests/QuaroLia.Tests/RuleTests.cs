@@ -178,8 +178,9 @@ namespace QuaroLia.Tests
 			foreach (RaceStarted message in new[] { lost, delivered })
 			{
 				message.CreateHeader(sender);
-				sender.TrackSent(now - 20000, message);
+				sender.TrackSent(now, message);
 			}
+			// Sent, with no reply yet, is waiting until the timeout passes.
 			Assert.Equal(SessionInfo.SessionConnectionState.Waiting, sender.GetState());
 
 			// The first reliable message is lost and the second arrives: the receiver's next header

@@ -92,6 +92,9 @@ namespace QuaroLia.Tests
 		{
 			List<RaceTickFast> stream = TestRace.RaceStream(90, 80);
 			List<RaceTickFast> arriving = arrivals(stream);
+			// Here tick 13 arrives before 12 and 11, and both of those are late.
+			arriving.Insert(11, arriving[13]);
+			arriving.RemoveAt(14);
 			var smoother = new TickSmootherElasticTiming();
 			var played = new List<RaceTickFast>();
 			for (int i = 0; i < 40; i++)
@@ -102,13 +105,14 @@ namespace QuaroLia.Tests
 			}
 			Assert.All(played.Take(9), p => Assert.Same(stream[0], p));
 
-			// Then ticks play in sequence; the late one is dropped.
+			// Then ticks play in sequence; the late ones are dropped.
 			Assert.All(Enumerable.Range(1, played.Count - 1), i => Assert.True(played[i].Sequence >= played[i - 1].Sequence));
 			Assert.DoesNotContain(stream[11], played);
+			Assert.DoesNotContain(stream[12], played);
 
 			// The lost ticks are replaced by ticks lerped between the real ones either side.
 			RaceTickFast before = stream[19], after = stream[23];
-			List<RaceTickFast> filled = played.Where(p => p.FakeTick).Distinct().ToList();
+			List<RaceTickFast> filled = played.Where(p => p.FakeTick && p.Sequence > before.Sequence).Distinct().ToList();
 			Assert.Equal(Enumerable.Range(1, 3).Select(i => before.Sequence + (uint)i), filled.Select(p => p.Sequence));
 			Assert.All(filled, p => Assert.InRange(p.RaceTime, before.RaceTime + 0.001f, after.RaceTime - 0.001f));
 			Assert.All(filled, p => assertOnLine(before, after, p));
