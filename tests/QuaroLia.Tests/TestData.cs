@@ -13,7 +13,7 @@ namespace QuaroLia.Tests
 			var dir = new DirectoryInfo(AppContext.BaseDirectory);
 			while (!File.Exists(Path.Combine(dir.FullName, "QuaroLia.slnx")))
 				dir = dir.Parent;
-			DataService.JSONFolder = Path.Combine(dir.FullName, "001_QuaroLia", "JSON") + "/";
+			DataService.JSONFolder = Path.Combine(dir.FullName, "QuaroLia", "JSON") + "/";
 		}
 
 		/// <summary>
