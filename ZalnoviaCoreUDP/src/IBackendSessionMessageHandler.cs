@@ -4,7 +4,7 @@ namespace Zalnovia.Core.UDP
 {
     public interface IBackendSessionMessageHandler
     {
-        void RecievePacket(ReceivedPacket bytes);
+        void RecievePacket(ReceivedPacket packet);
 
         IList<UDPMessageBase> GetMessagesToSend();
 

@@ -75,12 +75,12 @@ namespace Zalnovia.Core.UDP
 			{
 				return SessionConnectionState.ForceDisconnected;
 			}
-			long n = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
-			if ((timeLastSent == 0 || timeLastSent + timeoutMilliseconds >= n) && remoteSequenceNumber == 0)
+			long now = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+			if ((timeLastSent == 0 || timeLastSent + timeoutMilliseconds >= now) && remoteSequenceNumber == 0)
 			{
 				return SessionConnectionState.Waiting;
 			}
-			else if (timeLastReceived + timeoutMilliseconds < n)
+			else if (timeLastReceived + timeoutMilliseconds < now)
 			{
 				return SessionConnectionState.Disconnected;
 			}
@@ -144,7 +144,7 @@ namespace Zalnovia.Core.UDP
 
                     remoteSequenceHistory = header.ackHistory; //Update the ack.
 
-                    uint deltaMask = ((uint)0xFFFFFFFF) ^ (((uint)0xFFFFFFFF) >> deltaSqn);
+                    uint deltaMask = 0xFFFFFFFF ^ (0xFFFFFFFF >> deltaSqn);
                     if (keepDebugStats && header.sequence > 32)
                     {
                         debugStats.totalPacketsLost += (int)(ByteHelpers.Bitcount(deltaMask) - ByteHelpers.Bitcount(remoteSequenceHistory & deltaMask));
@@ -159,7 +159,7 @@ namespace Zalnovia.Core.UDP
                     localSequenceHistory |= deltaMask;
                 }
 
-                uint bitMask = 0;
+                uint ackOffset = 0;
                 if (sentMessages.ContainsKey(header.ackSequence))
                 {
                     SentMessage previousMessage = sentMessages[header.ackSequence];
@@ -173,16 +173,16 @@ namespace Zalnovia.Core.UDP
                 {
                     if ((i & header.ackHistory) > 0)
                     {
-                        if (sentMessages.ContainsKey(header.ackSequence - (bitMask)))
+                        if (sentMessages.ContainsKey(header.ackSequence - ackOffset))
                         {
-                            SentMessage previousMessage = sentMessages[header.ackSequence - (bitMask)];
+                            SentMessage previousMessage = sentMessages[header.ackSequence - ackOffset];
                             uint messageRTT = (uint)(time - previousMessage.timeSent);
                             runningExponentialRTT = debugStats.runningTotalAlpha * messageRTT + (1 - debugStats.runningTotalAlpha) * runningExponentialRTT;
-                            ack.Add(header.ackSequence - (bitMask));
-                            sentMessages.Remove(header.ackSequence - (bitMask));
+                            ack.Add(header.ackSequence - ackOffset);
+                            sentMessages.Remove(header.ackSequence - ackOffset);
                         }
                     }
-                    bitMask++;
+                    ackOffset++;
                 }
             }
             return ack.ToArray();

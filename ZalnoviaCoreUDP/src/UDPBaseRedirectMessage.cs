@@ -9,7 +9,7 @@ namespace Zalnovia.Core.UDP
         public string serverId;
         public uint newMillisecondSendRate;
 
-        private const int serverIdLength = 8;
+        private const int serverIdLength = ZalnoviaUDPProtocolHeader.ServerIdLength;
 
         public UDPBaseRedirectMessage(ByteArrayReader reader) {
             Deserialize(reader);

@@ -55,7 +55,7 @@ namespace Zalnovia.Core.UDP
 			}
 			else
 			{
-				this.header.proof = new byte[16];
+				this.header.proof = new byte[ZalnoviaUDPProtocolHeader.ProofLength];
 			}
 		}
 
@@ -65,13 +65,13 @@ namespace Zalnovia.Core.UDP
 		/// </summary>
 		public static byte[] CreateProof(uint sequence, string secret, char[] serverId)
 		{
-			byte[] keyString = Encoding.ASCII.GetBytes(secret.Replace("-", ""));
+			byte[] key = Encoding.ASCII.GetBytes(secret.Replace("-", ""));
 
-			byte[] headerBytes = Encoding.ASCII.GetBytes(serverId);
-			byte[] fullHeader = new byte[16];
-			Array.Copy(headerBytes, fullHeader, headerBytes.Length);
-			Array.Copy(headerBytes, 0, fullHeader, 8, headerBytes.Length);
-			return AESCrypto.AES_Encrypt(BitConverter.GetBytes(sequence), keyString, fullHeader);
+			byte[] serverIdBytes = Encoding.ASCII.GetBytes(serverId);
+			byte[] iv = new byte[16];
+			Array.Copy(serverIdBytes, iv, serverIdBytes.Length);
+			Array.Copy(serverIdBytes, 0, iv, 8, serverIdBytes.Length);
+			return AESCrypto.AES_Encrypt(BitConverter.GetBytes(sequence), key, iv);
 		}
 
         public abstract void Serialize (ByteWriter writer);
