@@ -31,8 +31,7 @@ namespace QuaroLia
         sendUpdatedQualifyingSetup();
       }
 
-      // Payload type 10 is compared as a raw number, not through F1MessageTypes.
-      if (request.GetMessagePayloadType() == 10)
+      if (request.GetMessagePayloadType() == (int) F1MessageTypes.RaceReady)
       {
         NeedsToSendReadyMessage = true;
       }

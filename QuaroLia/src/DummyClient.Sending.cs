@@ -40,7 +40,7 @@ namespace QuaroLia
         private void sendUpdatedQualifyingSetup()
         {
             // all tyres are always useful in rain
-            ETyreType tyreType = QuaroLia.ETyreType.Wet;
+            ETyreType tyreType = ETyreType.Wet;
             // Next(3) gives 0, 1 or 2; 0 falls to default and keeps Wet, so each tyre has equal
             // odds.
             int newTyreIndex = r.Next(3);
@@ -48,10 +48,10 @@ namespace QuaroLia
             switch (newTyreIndex)
             {
                 case 1:
-                    tyreType = QuaroLia.ETyreType.Hard;
+                    tyreType = ETyreType.Hard;
                     break;
                 case 2:
-                    tyreType = QuaroLia.ETyreType.Soft;
+                    tyreType = ETyreType.Soft;
                     break;
                 default:
                     break;
@@ -61,7 +61,7 @@ namespace QuaroLia
             float aero = 1f - (float)r.NextDouble();
             float gear = 1f - (float)r.NextDouble();
 
-            QualifyingSendOut sendOutRequest = new QuaroLia.Messages.QualifyingSendOut(
+            QualifyingSendOut sendOutRequest = new QualifyingSendOut(
                 ServerQualifyingStats.DriverIndex, tyreType, aero, gear);
 
             SendNetworkMessage(sendOutRequest);
@@ -78,22 +78,18 @@ namespace QuaroLia
         /// <param name="request">message type</param>
         public void SendNetworkMessage<T>(T request) where T : UDPMessageBase
         {
-            // Throws on null if SetNetworkingClient was never called.
-            INetworkingClient networkingClient = m_networkingClient;
-
             UDPReliableMessageBase messageBase = request as UDPReliableMessageBase;
-            if ((messageBase != null))
+            if (messageBase != null)
             {
                 // MaxValue marks the sequence as unassigned; the local link overwrites the header
                 // before delivery anyway.
                 messageBase.Header = new ZalnoviaUDPProtocolHeader { sequence = UInt32.MaxValue, playerId = (byte)PlayerTeamIndex };
-                networkingClient.SendMessageToServer(messageBase);
+                m_networkingClient.SendMessageToServer(messageBase);
             }
             else
             {
-                UDPMessageBase unreliableMessageBase = request as UDPMessageBase;
-                unreliableMessageBase.Header = new ZalnoviaUDPProtocolHeader { sequence = UInt32.MaxValue, playerId = (byte)PlayerTeamIndex };
-                networkingClient.SendMessageToServer(unreliableMessageBase);
+                request.Header = new ZalnoviaUDPProtocolHeader { sequence = UInt32.MaxValue, playerId = (byte)PlayerTeamIndex };
+                m_networkingClient.SendMessageToServer(request);
             }
         }
 
