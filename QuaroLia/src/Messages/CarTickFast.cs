@@ -44,12 +44,12 @@ namespace QuaroLia.Messages {
         {
             // Wraps yaw into one turn (2π) and then quantises it to 256 steps, each about 0.0245
             // radians.
-            return MathHelpers.RemapToByte(MathHelpers.WrapYaw(Yaw), 6.2831855f);
+            return MathHelpers.RemapToByte(MathHelpers.WrapYaw(Yaw), 2f * HMathf.PI);
         }
 
         public void SetYawFromByte(byte byteYaw)
         {
-            Yaw = MathHelpers.RemapToFloat(byteYaw, 6.2831855f);
+            Yaw = MathHelpers.RemapToFloat(byteYaw, 2f * HMathf.PI);
         }
 
         public void WriteWorldPos(ByteWriter writer)
@@ -159,8 +159,7 @@ namespace QuaroLia.Messages {
         }
 
         /// <summary>
-        /// Adds to 15 bytes, but the writers emit 1+1+2+4+4+1+1+1+1 = 16 because position and
-        /// velocity are each two 2-byte values (8 bytes together).
+        /// Position and velocity are each two 2-byte values (8 bytes together).
         /// </summary>
         public static int GetMessageSizeBytes() => 1 + 1 + 2 + 4 + 4 + 1 + 1 + 1 + 1;
     }

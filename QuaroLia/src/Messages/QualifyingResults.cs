@@ -56,10 +56,10 @@ namespace QuaroLia.Messages {
 
             // For example, 14 bytes left gives 3 laps; a stray trailing 1 to 3 bytes is dropped by
             // the integer division.
-            var altLength = reader.GetBytesLeft() / sizeof(float);
-            LapTimes = new float[altLength];
+            var lapCount = reader.GetBytesLeft() / sizeof(float);
+            LapTimes = new float[lapCount];
 
-            for (int i = 0; i < altLength; i++) {
+            for (int i = 0; i < lapCount; i++) {
                 LapTimes[i] = reader.ReadFloat();
             }
         }

@@ -95,9 +95,9 @@ namespace QuaroLia.Messages {
                     CarTickFast tickFast = new CarTickFast();
                     tickFast.index = (byte)carIndex;
                     tickFast.SetYawFromByte(reader.ReadByte());
-                    byte byte1 = reader.ReadByte();
-                    tickFast.TyreCondition = byte1.ReadValue(0, 7);
-                    tickFast.Skidding = byte1.IsBitSet(7);
+                    byte tyreCondition = reader.ReadByte();
+                    tickFast.TyreCondition = tyreCondition.ReadValue(0, 7);
+                    tickFast.Skidding = tyreCondition.IsBitSet(7);
                     // Read as unsigned and cast back, so negative spans survive the round trip.
                     tickFast.NextSpan = (Int16)reader.ReadUInt16();
 

@@ -24,7 +24,7 @@ namespace QuaroLia.Messages
             {
                 // Each car sets bit Index in the mask, e.g. indices 0, 2 and 5 give 0b100101; the
                 // cast (1 << Index) only covers indices 0 to 31.
-                carIndicesMask |= (uint)(1 << (int)(carUpdates[i].Index));
+                carIndicesMask |= (uint)(1 << carUpdates[i].Index);
             }
         }
         
@@ -40,7 +40,7 @@ namespace QuaroLia.Messages
 
         public override int GetMessagePayloadType()
         {
-            return 31;
+            return (int)F1MessageTypes.RaceTickSlow;
         }
 
         public override void Serialize(ByteWriter writer)

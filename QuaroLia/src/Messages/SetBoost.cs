@@ -12,11 +12,11 @@ namespace QuaroLia.Messages
         private byte m_driverIndex;
         private Guid m_boostId;
 
-        public SetBoost(int driverIndex, Guid boostData)
+        public SetBoost(int driverIndex, Guid boostId)
         {
             // Driver index is cut to one byte; values above 255 wrap.
             m_driverIndex = (byte)driverIndex;
-            m_boostId = boostData;
+            m_boostId = boostId;
         }
         public SetBoost(ByteArrayReader reader)
         {
@@ -59,11 +59,11 @@ namespace QuaroLia.Messages
         public override void Deserialize(ByteArrayReader reader)
         {
             m_driverIndex = reader.ReadByte();
-            byte[] barrayboostGuid = reader.ReadBytes(16);
+            byte[] boostGuidBytes = reader.ReadBytes(16);
             // On an empty or null read the previous or default GUID stays in place.
-            if (barrayboostGuid != null && barrayboostGuid.Length > 0)
+            if (boostGuidBytes != null && boostGuidBytes.Length > 0)
             {
-                m_boostId = new Guid(barrayboostGuid);
+                m_boostId = new Guid(boostGuidBytes);
             }
         }
         public override int GetMessageSizeBytes()

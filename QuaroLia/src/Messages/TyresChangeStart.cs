@@ -47,7 +47,7 @@ namespace QuaroLia.Messages
 
         public override int GetMessagePayloadType()
         {
-            return 16;
+            return (int)F1MessageTypes.TyresChangeStart;
         }
 
         public override void Serialize(ByteWriter writer)

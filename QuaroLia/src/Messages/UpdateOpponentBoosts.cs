@@ -32,7 +32,7 @@ namespace QuaroLia.Messages
         
         public override int GetMessagePayloadType()
         {
-            return 30;
+            return (int)F1MessageTypes.UpdateOpponentBoosts;
         }
 
         public override int GetProtocolId()

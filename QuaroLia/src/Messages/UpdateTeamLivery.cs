@@ -48,7 +48,7 @@ namespace QuaroLia.Messages
         
         public override int GetMessagePayloadType()
         {
-            return 29;
+            return (int)F1MessageTypes.UpdateTeamLivery;
         }
         
         public override void Serialize(ByteWriter writer)

@@ -51,7 +51,7 @@ namespace QuaroLia.Messages
 
         public override int GetMessagePayloadType()
         {
-            return 18;
+            return (int)F1MessageTypes.ScheduleWeatherChange;
         }
 
         public override void Serialize(ByteWriter writer)
