@@ -51,12 +51,12 @@ namespace QuaroLia
 
             // Deserializing from the bytes yields a copy, so the server never shares state with
             // the sender's object.
-            UDPMessageBase testMessage1 = m_factory.DeserializeMessage(msg.GetMessagePayloadType(), reader);
+            UDPMessageBase messageCopy = m_factory.DeserializeMessage(msg.GetMessagePayloadType(), reader);
             // The server sees the player id the sender set.
-            testMessage1.Header = new ZalnoviaUDPProtocolHeader { playerId = msg.Header.playerId };
+            messageCopy.Header = new ZalnoviaUDPProtocolHeader { playerId = msg.Header.playerId };
 
             // send the message
-            m_server.HandleNetworkMessage(testMessage1);
+            m_server.HandleNetworkMessage(messageCopy);
         }
 
         /// <summary>
@@ -90,10 +90,10 @@ namespace QuaroLia
             // serialize and deserialize to create a new to of the message
             ByteArrayReader reader = GetByteArrayReaderFromMessage(msg);
 
-            UDPMessageBase testMessage1 = m_factory.DeserializeMessage(msg.GetMessagePayloadType(), reader);
+            UDPMessageBase messageCopy = m_factory.DeserializeMessage(msg.GetMessagePayloadType(), reader);
             // Each delivery to a client takes the next sequence number, starting at 0 for the
             // first message.
-            testMessage1.Header = new ZalnoviaUDPProtocolHeader { sequence = m_sequenceNum++ };
+            messageCopy.Header = new ZalnoviaUDPProtocolHeader { sequence = m_sequenceNum++ };
 
             // send the message
             for (int i = 0; i < m_clients.Count; ++i)
@@ -102,7 +102,7 @@ namespace QuaroLia
                 // message is dropped but the sequence still advances.
                 if (m_clients[i].PlayerTeamIndex == playerId)
                 {
-                    m_clients[i].HandleNetworkMessage(testMessage1);
+                    m_clients[i].HandleNetworkMessage(messageCopy);
                     break;
                 }
             }
@@ -113,14 +113,14 @@ namespace QuaroLia
             // serialize and deserialize to create a new to of the message
             ByteArrayReader reader = GetByteArrayReaderFromMessage(msg);
 
-            UDPMessageBase testMessage1 = m_factory.DeserializeMessage(msg.GetMessagePayloadType(), reader);
+            UDPMessageBase messageCopy = m_factory.DeserializeMessage(msg.GetMessagePayloadType(), reader);
             // The same rebuilt instance goes to every client, so all receivers share one copy.
-            testMessage1.Header = new ZalnoviaUDPProtocolHeader { sequence = m_sequenceNum++ };
+            messageCopy.Header = new ZalnoviaUDPProtocolHeader { sequence = m_sequenceNum++ };
 
             // send the message
             for (int i = 0; i < m_clients.Count; ++i)
             {
-                m_clients[i].HandleNetworkMessage(testMessage1);
+                m_clients[i].HandleNetworkMessage(messageCopy);
             }
         }
 
@@ -132,13 +132,13 @@ namespace QuaroLia
         {
             ByteArrayReader reader = GetByteArrayReaderFromMessage(msg);
 
-            UDPMessageBase modifiedMessage = m_factory.DeserializeMessage(msg.GetMessagePayloadType(), reader);
+            UDPMessageBase messageCopy = m_factory.DeserializeMessage(msg.GetMessagePayloadType(), reader);
 
             // send the message
             MessageHandle[] handles = new MessageHandle[m_clients.Count];
             for (int i = 0; i < m_clients.Count; ++i)
             {
-                m_clients[i].HandleNetworkMessage(modifiedMessage);
+                m_clients[i].HandleNetworkMessage(messageCopy);
 
                 handles[i] = new MessageHandle();
                 handles[i].OnConfirmReceived();
@@ -160,7 +160,7 @@ namespace QuaroLia
             reader.SetBytes(m_writer.Data, m_writer.Count);
 
             // serialize and deserialize to create a new to of the message
-            UDPMessageBase testMessage1 = m_factory.DeserializeMessage(msg.GetMessagePayloadType(), reader);
+            UDPMessageBase messageCopy = m_factory.DeserializeMessage(msg.GetMessagePayloadType(), reader);
 
             // send the message
             for (int i = 0; i < m_clients.Count; ++i)
@@ -168,7 +168,7 @@ namespace QuaroLia
                 // Skips only clients whose team index equals playerid; all others share one copy.
                 if (m_clients[i].PlayerTeamIndex != playerid)
                 {
-                    m_clients[i].HandleNetworkMessage(testMessage1);
+                    m_clients[i].HandleNetworkMessage(messageCopy);
                 }
             }
         }

@@ -181,8 +181,8 @@ namespace QuaroLia
 				float raceTime = HMathf.Lerp(start.RaceTime, end.RaceTime, t);
 
 				// Lerp car data
-				CarTickFast[] car = new CarTickFast[start.TickUpdates.Length];
-				for (int carIndex = 0; carIndex < car.Length; carIndex++)
+				CarTickFast[] carTicks = new CarTickFast[start.TickUpdates.Length];
+				for (int carIndex = 0; carIndex < carTicks.Length; carIndex++)
 				{
 					// Lerp between cars
 					CarTickFast startCar = start.TickUpdates[carIndex];
@@ -192,28 +192,28 @@ namespace QuaroLia
 					// position and yaw.
 					if (i > 0)
 					{
-						car[carIndex] = result[i - 1].TickUpdates[carIndex];
+						carTicks[carIndex] = result[i - 1].TickUpdates[carIndex];
 					}
 					else
 					{
-						car[carIndex] = startCar;
+						carTicks[carIndex] = startCar;
 					}
 
 					HVector2 startPos = new HVector2(startCar.WorldPosX, startCar.WorldPosY);
 					HVector2 endPos = new HVector2(endCar.WorldPosX, endCar.WorldPosY);
 					
 					HVector2 lerpedPos = HVector2.Lerp(startPos, endPos, t);
-					car[carIndex].WorldPosX = lerpedPos.x;
-					car[carIndex].WorldPosY = lerpedPos.y;
+					carTicks[carIndex].WorldPosX = lerpedPos.x;
+					carTicks[carIndex].WorldPosY = lerpedPos.y;
 					
 					float startYaw = startCar.Yaw;
 					float endYaw = endCar.Yaw;
 					float lerpedYaw = lerpRad(startYaw, endYaw, t);
 
-					car[carIndex].Yaw = lerpedYaw;
+					carTicks[carIndex].Yaw = lerpedYaw;
 				}
 
-				result[i] = new RaceTickFast(car, raceTime);
+				result[i] = new RaceTickFast(carTicks, raceTime);
 				result[i].FakeTick = true;
 				result[i].Header = new ZalnoviaUDPProtocolHeader();
 				// Generated ticks continue the start tick's sequence so later interval checks stay
@@ -229,12 +229,12 @@ namespace QuaroLia
 			// For a radian system, going from 2pi to 0 = a 0 dilemma.
 			// find shortest distance between points (cirlce)
 			// https://gamedev.stackexchange.com/questions/189287/lerp-between-radians-using-raw-input-does-not-seem-to-work-as-intended
-			float min = HMathf.Repeat(b - a, 2 * HMathf.PI);
+			float delta = HMathf.Repeat(b - a, 2 * HMathf.PI);
 			// Wraps the difference into (-pi, pi], e.g. from 6.2 to 0.1 turns by about +0.18
 			// rather than -6.1.
-			if (min > HMathf.PI) min -= 2 * HMathf.PI;
+			if (delta > HMathf.PI) delta -= 2 * HMathf.PI;
 
-			return a + min * HMathf.Clamp01(t);
+			return a + delta * HMathf.Clamp01(t);
 		}
 	}
 }

@@ -147,13 +147,13 @@ namespace QuaroLia
 
 		private static HVector2[] getPositionErrors(RaceTickFast predictedTickFast, RaceTickFast realTickFast)
 		{
-			HVector2[] positionsFast = predictedTickFast.GetPositions();
-			HVector2[] realPosition2 = realTickFast.GetPositions();
+			HVector2[] predictedPositions = predictedTickFast.GetPositions();
+			HVector2[] realPositions = realTickFast.GetPositions();
 
-			HVector2[] positionErrors = new HVector2[positionsFast.Length];
+			HVector2[] positionErrors = new HVector2[predictedPositions.Length];
 			for (int i = 0; i < positionErrors.Length; i++)
 			{
-				positionErrors[i] = positionsFast[i] - realPosition2[i];
+				positionErrors[i] = predictedPositions[i] - realPositions[i];
 
 				// Errors beyond 5 units are zeroed so the car snaps to the server position instead
 				// of blending.
@@ -208,8 +208,7 @@ namespace QuaroLia
 		/// </summary>
 		private float reconcileRaceTime(float dt, float localRaceTime, float latestServerTime)
 		{
-			float farthestServerTime = latestServerTime;
-			float targetServerTime = farthestServerTime - k_maxBufferDuration;
+			float targetServerTime = latestServerTime - k_maxBufferDuration;
 
 			float reconciledRaceTime = localRaceTime;
 			

@@ -125,7 +125,6 @@ namespace QuaroLia
             }
 
             var t = HMathf.InverseLerp(start.RaceTime, end.RaceTime, raceTime);
-            var missingTicks = 0;
 
             var carTicks = new CarTickFast[start.TickUpdates.Length];
             for (int i = 0; i < carTicks.Length; i++)
@@ -150,8 +149,8 @@ namespace QuaroLia
             }
 
             var fakeTick = new RaceTickFast(carTicks, raceTime) {FakeTick = true};
-            ((Zalnovia.Core.UDP.UDPMessageBase)fakeTick).Header = new Zalnovia.Core.UDP.ZalnoviaUDPProtocolHeader();
-            ((Zalnovia.Core.UDP.UDPMessageBase)fakeTick).Header.sequence = ((Zalnovia.Core.UDP.UDPMessageBase)start).Header.sequence + (uint) missingTicks;
+            fakeTick.Header = new Zalnovia.Core.UDP.ZalnoviaUDPProtocolHeader();
+            fakeTick.Header.sequence = start.Header.sequence;
 
             return fakeTick;
         }
@@ -174,33 +173,32 @@ namespace QuaroLia
 
             var t = (raceTime - tick0.RaceTime) / (tick1.RaceTime - tick0.RaceTime);
 
-            var missingTicks = 0;
-            var distance = new HVector2[tick0.TickUpdates.Length];
+            var predictedPositions = new HVector2[tick0.TickUpdates.Length];
             // Copying tick1's cars keeps every field but position at its latest real value.
             var newCarTicks = tick1.TickUpdates.Clone() as CarTickFast[];
             var fakeTick = new RaceTickFast(newCarTicks, tick1.RaceTime);
-            for (int i = 0; i < distance.Length; i++)
+            for (int i = 0; i < predictedPositions.Length; i++)
             {
                 var car0 = tick0.TickUpdates[i];
                 var car1 = tick1.TickUpdates[i];
                 var pos0 = new HVector2(car0.WorldPosX, car0.WorldPosY);
                 var pos1 = new HVector2(car1.WorldPosX, car1.WorldPosY);
-                distance[i] = HVector2.Lerp(pos0, pos1, t);
+                predictedPositions[i] = HVector2.Lerp(pos0, pos1, t);
             }
 
             for (int i = 0; i < fakeTick.TickUpdates.Length; i++)
             {
                 var fakeCar = fakeTick.TickUpdates[i];
-                fakeCar.WorldPosX = distance[i].x;
-                fakeCar.WorldPosY = distance[i].y;
+                fakeCar.WorldPosX = predictedPositions[i].x;
+                fakeCar.WorldPosY = predictedPositions[i].y;
                 fakeTick.TickUpdates[i] = fakeCar;
             }
 
             // Set after construction because the tick is first built with tick1's time.
             fakeTick.RaceTime = raceTime;
             fakeTick.FakeTick = true;
-            ((Zalnovia.Core.UDP.UDPMessageBase)fakeTick).Header = new Zalnovia.Core.UDP.ZalnoviaUDPProtocolHeader();
-            ((Zalnovia.Core.UDP.UDPMessageBase)fakeTick).Header.sequence = ((Zalnovia.Core.UDP.UDPMessageBase)tick1).Header.sequence + (uint)missingTicks;
+            fakeTick.Header = new Zalnovia.Core.UDP.ZalnoviaUDPProtocolHeader();
+            fakeTick.Header.sequence = tick1.Header.sequence;
 
             return fakeTick;
         }
@@ -211,10 +209,10 @@ namespace QuaroLia
         /// </summary>
         private static float LerpRad(float a, float b, float t)
         {
-            float num = HMathf.Repeat(b - a, 6.28318548f);
-            if (num > 3.14159274f)
-                num -= 6.28318548f;
-            return a + num * HMathf.Clamp01(t);
+            float delta = HMathf.Repeat(b - a, 2f * HMathf.PI);
+            if (delta > HMathf.PI)
+                delta -= 2f * HMathf.PI;
+            return a + delta * HMathf.Clamp01(t);
         }
 
     }

@@ -156,7 +156,7 @@ namespace QuaroLia
             for (int i = 0; i < yawErrors.Length; i++)
             {
                 yawErrors[i] = (predictedYaws[i] - realYaws[i]);
-                if (HMathf.Abs(yawErrors[i]) > 0.7853982f)
+                if (HMathf.Abs(yawErrors[i]) > HMathf.PI / 4)
                 {
                     yawErrors[i] = 0;
                 }
