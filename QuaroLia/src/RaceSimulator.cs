@@ -36,10 +36,10 @@ namespace QuaroLia
                 while (nextMask != 0)
                 {
                     // Check overlap mask to avoid doing any real checks
-                    ServerCar cp = m_serverRace.Cars.GetCar(next);
+                    ServerCar otherCar = m_serverRace.Cars.GetCar(next);
                     // Called for every position up to the highest set bit, including clear bits
                     // and null cars.
-                    car.CollideWithCar(cp);
+                    car.CollideWithCar(otherCar);
                     nextMask >>= 1;
                     ++next;
                 }

@@ -700,7 +700,7 @@ namespace QuaroLia
                 return;
             m_lapTimer += dt;
             updateLapAndSectors();
-            if (m_parked && !IsQualifying && !(IsSafetyCar && leavingPit()))
+            if (m_parked && !IsQualifying && !(IsSafetyCar && safetyCarDeployed()))
                 return;
             // The safety car goes out on the leader's lap; the pit lane's line puts it a lap on,
             // ahead of the leader.
@@ -749,7 +749,7 @@ namespace QuaroLia
             }
         }
 
-        private bool leavingPit()
+        private bool safetyCarDeployed()
         {
             return m_race.SafetyCarState == ServerRace.ESafetyCarState.LeavingPit || m_race.SafetyCarState == ServerRace.ESafetyCarState.Racing;
         }
@@ -766,8 +766,7 @@ namespace QuaroLia
             for (int i = 0; i < RacingLine.k_length; i++)
             {
                 RacingSpan racingSpan = Layout.CreateRacingSpan(spanIndex);
-                float maxSpeed = spanLimit(spanIndex, surface);
-                racingSpan.MaxSpeed = maxSpeed;
+                racingSpan.MaxSpeed = spanLimit(spanIndex, surface);
                 racingSpan.Blocked = blockersOn(spanIndex);
                 m_racingLine.Set(i, racingSpan);
                 spanIndex = Layout.getNextSpan(spanIndex, PittingThisLap);
@@ -1246,7 +1245,7 @@ namespace QuaroLia
                 WorldPosY = m_position.y,
                 VelocityX = velocity.x,
                 VelocityY = velocity.y,
-                ElapsedSectors = (byte)HMathf.Clamp((CurrentLap - 1) * TrackLayout.kNumberOfSectors + m_sector, 0, 255),
+                ElapsedSectors = (byte)HMathf.Clamp((CurrentLap - 1) * TrackLayout.kNumberOfSectors + m_sector, 0, byte.MaxValue),
                 CurrentTyres = CurrentTyres,
                 NextTyres = NextPitTyres,
                 DrivingStyle = DrivingStyle,

@@ -25,23 +25,23 @@ namespace QuaroLia
             int rankCounter = 0;
             // Finished cars sort first, then by distance, so a finished car keeps its rank while
             // still using up a rank slot for the cars behind it.
-            foreach (var record in m_cars.OrderByDescending(c => c.FinishedRace).ThenByDescending(c => c.TrackDistance))
+            foreach (var car in m_cars.OrderByDescending(c => c.FinishedRace).ThenByDescending(c => c.TrackDistance))
             {
-                // The escort car gets rank 0 and does not advance the counter, so the competing
+                // The safety car gets rank 0 and does not advance the counter, so the competing
                 // cars are ranked from 1.
-                if (record.IsSafetyCar)
+                if (car.IsSafetyCar)
                 {
-                    record.RaceRank = 0;
+                    car.RaceRank = 0;
                     continue;
                 }
                 rankCounter++;
-                if (record.FinishedRace) continue;
-                record.RaceRank = rankCounter;
+                if (car.FinishedRace) continue;
+                car.RaceRank = rankCounter;
             }
 
             // Fix somehow existing invalid race rank
             int rankToFix = 0;
-            ServerCar otherCar = null;
+            ServerCar carToFix = null;
 
             // Find untaken race rank, up to the number of competing cars
             for(int i=0;i<=m_cars.Count(c => !c.IsSafetyCar);i++)
@@ -55,14 +55,14 @@ namespace QuaroLia
                 {
                     // When a rank is held twice, the car with the greater distance is the one
                     // moved; only the last duplicated rank found is repaired.
-                    otherCar = m_cars.Where(c => c.RaceRank == i).OrderByDescending(c => c.TrackDistance).First();
+                    carToFix = m_cars.Where(c => c.RaceRank == i).OrderByDescending(c => c.TrackDistance).First();
                 }
             }
             // Rank 0 belongs to the safety car, so an untaken rank 0 is not a valid target.
-            if (otherCar != null && rankToFix > 0)
+            if (carToFix != null && rankToFix > 0)
             {
-                HDebug.Log(string.Format("Fixing race rank {0} to {1}", otherCar, rankToFix));
-                otherCar.RaceRank = rankToFix;
+                HDebug.Log(string.Format("Fixing race rank {0} to {1}", carToFix, rankToFix));
+                carToFix.RaceRank = rankToFix;
             }
         }
 
@@ -72,7 +72,7 @@ namespace QuaroLia
         {
             float distanceCheckpoints = 5f;
 
-            int predictedGapTimesCount = gapTimes.Count;
+            int gapTimesCount = gapTimes.Count;
             foreach (var car in m_cars)
             {
                 // Checkpoints are every 5 distance units, e.g. a distance of 12.5 falls in
@@ -80,7 +80,7 @@ namespace QuaroLia
                 int carDistanceCheckpoint = HMathf.FloorToInt(car.TrackDistance / distanceCheckpoints);
                 // At most one time is appended per call, so a car two checkpoints ahead only gets
                 // the next slot this frame.
-                if(carDistanceCheckpoint > predictedGapTimesCount)
+                if(carDistanceCheckpoint > gapTimesCount)
                 {
                     gapTimes.Add(raceTime);
                     break;
@@ -92,19 +92,18 @@ namespace QuaroLia
         {
             float distanceCheckpoints = 5f;
 
-            int predictedGapTimesCount = gapTimes.Count;
+            int gapTimesCount = gapTimes.Count;
             foreach (var car in m_cars)
             {
                 int carDistanceCheckpoint = HMathf.FloorToInt(car.TrackDistance / distanceCheckpoints);
-                if (carDistanceCheckpoint < predictedGapTimesCount && carDistanceCheckpoint > 0)
+                if (carDistanceCheckpoint < gapTimesCount && carDistanceCheckpoint > 0)
                 {
                     // Index c holds the time the leader reached checkpoint c + 1.
                     float storedTime = gapTimes[carDistanceCheckpoint - 1];
                     float latestTime = gapTimes[gapTimes.Count - 1];
                     // The gap is the latest checkpoint time minus the time stored for the
                     // checkpoint this car has reached.
-                    float timeDiff = latestTime - storedTime;
-                    car.GapTime = timeDiff;
+                    car.GapTime = latestTime - storedTime;
                 }
                 else
                 {

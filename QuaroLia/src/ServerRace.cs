@@ -22,7 +22,7 @@ namespace QuaroLia
         private ServerRESTClient    m_restClient;
         private byte                m_instanceId;
         private SimulationInstanceState m_instanceState;
-        private List<Zalnovia.Core.UDP.SessionInfo.SessionConnectionState>    m_previousConnectionStates;     // previous connection state of the network clients
+        private List<SessionInfo.SessionConnectionState>    m_previousConnectionStates;     // previous connection state of the network clients
         private bool                m_reportedResults = false;
         private string[]            m_playerNames;
         private Int64[]             m_playerSocialIDs;
@@ -209,11 +209,10 @@ namespace QuaroLia
 
             // Connection states start as Connected for every player, which suppresses a spurious
             // connection message at the start.
-            m_previousConnectionStates = new List<Zalnovia.Core.UDP.SessionInfo.SessionConnectionState>(m_playerStats.Length);
+            m_previousConnectionStates = new List<SessionInfo.SessionConnectionState>(m_playerStats.Length);
             for (int i = 0; i < m_playerStats.Length; i++)
             {
-                // This comment sits above the line being added for each player.
-                m_previousConnectionStates.Add(Zalnovia.Core.UDP.SessionInfo.SessionConnectionState.Connected); // setting this to connected eliminates a spurious connection message at the start of the match.
+                m_previousConnectionStates.Add(SessionInfo.SessionConnectionState.Connected); // setting this to connected eliminates a spurious connection message at the start of the match.
             }
 
             m_matchRunner = new MatchRunner(this);
@@ -326,20 +325,20 @@ namespace QuaroLia
             int driver1PowerLevel = carStats.GetDriver1PowerLevel();
             int driver2PowerLevel = carStats.GetDriver2PowerLevel();
 
-            LogPlayerComponentStats(carName, "Brakes", carStats.m_brakes);
-            LogPlayerComponentStats(carName, "Engine", carStats.m_engine);
-            LogPlayerComponentStats(carName, "Gearbox", carStats.m_gearbox);
-            LogPlayerComponentStats(carName, "RearWing", carStats.m_rearWing);
-            LogPlayerComponentStats(carName, "FrontWing", carStats.m_frontWing);
-            LogPlayerComponentStats(carName, "Suspension", carStats.m_suspension);
-            LogPlayerDriverStats(carName, "Driver 1", carStats.m_driver1);
-            LogPlayerDriverStats(carName, "Driver 2", carStats.m_driver2);
+            LogComponentStats(carName, "Brakes", carStats.m_brakes);
+            LogComponentStats(carName, "Engine", carStats.m_engine);
+            LogComponentStats(carName, "Gearbox", carStats.m_gearbox);
+            LogComponentStats(carName, "RearWing", carStats.m_rearWing);
+            LogComponentStats(carName, "FrontWing", carStats.m_frontWing);
+            LogComponentStats(carName, "Suspension", carStats.m_suspension);
+            LogDriverStats(carName, "Driver 1", carStats.m_driver1);
+            LogDriverStats(carName, "Driver 2", carStats.m_driver2);
 
             HDebug.LogFormat("{0} Power Level = {1}. Car = {2}, Driver 1 = {3}, Driver 2 = {4}:",
                              carName, carStats.GetPowerLevel(), carPowerLevel, driver1PowerLevel, driver2PowerLevel);
         }
 
-        private void LogPlayerComponentStats(string carName, string componentName, ComponentStats component)
+        private void LogComponentStats(string carName, string componentName, ComponentStats component)
         {
             int power = component.Power;
             int aero = component.Aero;
@@ -351,7 +350,7 @@ namespace QuaroLia
                              carName, componentName, power, aero, grip, reliability, pitStopTime, component.PowerLevel);
         }
 
-        private void LogPlayerDriverStats(string carName, string driverName, DriverStats driver)
+        private void LogDriverStats(string carName, string driverName, DriverStats driver)
         {
             int overtaking = driver.Overtaking;
             int blocking = driver.Blocking;
@@ -614,8 +613,7 @@ namespace QuaroLia
         /// </summary>
         public void rpcRaceFastTick()
         {
-            RaceTickFast fastTick = GetFastTick();
-            notifyClients( fastTick );
+            notifyClients( GetFastTick() );
         }
 
         /// <summary>
@@ -623,8 +621,7 @@ namespace QuaroLia
         /// </summary>
         public void rpcRaceSlowTick()
         {
-            RaceTickSlow slowTick = GetSlowTick();
-            notifyClients( slowTick );
+            notifyClients( GetSlowTick() );
         }
         #endregion
 
@@ -1117,7 +1114,7 @@ namespace QuaroLia
             if (message.DriverIndex < 0 || message.DriverIndex >= k_driversPerTeam)
                 return;
             
-            var car = ( ServerCar ) Cars.GetCar( message.Header.playerId, message.DriverIndex );
+            var car = Cars.GetCar( message.Header.playerId, message.DriverIndex );
             // A command from a team the server has turned into a bot hands control back to the
             // player before it is applied.
             if (car.Type != ECarType.Player)
@@ -1134,7 +1131,7 @@ namespace QuaroLia
             if (message.DriverIndex < 0 || message.DriverIndex >= k_driversPerTeam)
                 return;
 
-            var car = ( ServerCar ) Cars.GetCar( message.Header.playerId, message.DriverIndex );
+            var car = Cars.GetCar( message.Header.playerId, message.DriverIndex );
             if (car.Type != ECarType.Player)
             {
                 // debug check for nothing will break
@@ -1156,7 +1153,7 @@ namespace QuaroLia
             if( message.DriverIndex < 0 || message.DriverIndex >= k_driversPerTeam )
                 return;
 
-            var car = ( ServerCar )Cars.GetCar( message.Header.playerId, message.DriverIndex );
+            var car = Cars.GetCar( message.Header.playerId, message.DriverIndex );
             
             if (car.Type != ECarType.Player)
             {
@@ -1470,7 +1467,7 @@ namespace QuaroLia
                 qualifyingRuns[3] = team.Cars[1].GetQualifyingRun( 2 );
 
                 HDebug.Log("Sending qualifying results to: " + team.Index);
-                notifyClient(new QualifyingResults(weather, temperature, qualifyingTimes, qualifyingRuns), (byte) team.Index);
+                notifyClient(new QualifyingResults(weather, temperature, qualifyingTimes, qualifyingRuns), team.Index);
             }
             
             OnQualifyingFinished?.Invoke();
@@ -1545,8 +1542,7 @@ namespace QuaroLia
         /// <param name="nextTyres">Type of tyre being used (or should be used next lap)</param>
         internal void rpcBeginPitStop( int carIndex, ETyreType nextTyres )
         {
-            var tyresChangeStart = new TyresChangeStart( carIndex, nextTyres );
-            notifyClients( tyresChangeStart );
+            notifyClients( new TyresChangeStart( carIndex, nextTyres ) );
             
             OnCarEnterPit?.Invoke(Cars.GetCar(carIndex));
         }
@@ -1561,8 +1557,7 @@ namespace QuaroLia
                     continue;
                 
                 var livery = m_liveries[team.Index];
-                var msg = new UpdateTeamLivery(team.Index, livery.Livery, livery.ColourPrimary, livery.ColourSecondary, livery.ColourTertiary);   
-                notifyClients( msg );
+                notifyClients( new UpdateTeamLivery(team.Index, livery.Livery, livery.ColourPrimary, livery.ColourSecondary, livery.ColourTertiary) );
             }
         }
 
@@ -1601,8 +1596,7 @@ namespace QuaroLia
             // s with 45 s to go, it sends 165.
             float changeTime = m_elapsedRealTime + Weather.GetTimeToNextWeather();
 
-            var msg = new WeatherUpdate( changeTime, weathers, temperatures );
-            notifyClients( msg );
+            notifyClients( new WeatherUpdate( changeTime, weathers, temperatures ) );
 
             OnWeatherChanged?.Invoke( Weather.GetWeather() );
         }
@@ -1871,18 +1865,18 @@ namespace QuaroLia
         public int GetWinningTeam()
         {
             // Only player or rival teams with a race rank below 99 can win.
-            var players = Cars.Teams.Where(t => t.IsPlayerOrRival && t.HighestRaceRank < 99);
-            HDebug.Log("[GetWinningTeam] number of player teams: " + players.Count());
+            var playerTeams = Cars.Teams.Where(t => t.IsPlayerOrRival && t.HighestRaceRank < 99);
+            HDebug.Log("[GetWinningTeam] number of player teams: " + playerTeams.Count());
 
             // if all the players are bots/not human, return no-one as the winner (no one get's flags)
-            if (players.All(info => info.Type != ECarType.Player))
+            if (playerTeams.All(info => info.Type != ECarType.Player))
             {
                 HDebug.Log("[GetWinningTeam] no players connected, return -1 (draw)");
                 return -1;
             }
 
             // the highest score wins, ties are broken by the best race rank
-            var orderedByScore = players.OrderByDescending(t => t.Score).ThenBy(t => t.HighestRaceRank).ToArray();
+            var orderedByScore = playerTeams.OrderByDescending(t => t.Score).ThenBy(t => t.HighestRaceRank).ToArray();
             for (int i = 0; i < orderedByScore.Length; i++)
             {
                 HDebug.Log($"[GetWinningTeam] Team ({i}): Team index: {orderedByScore[i].Index}, Score: {orderedByScore[i].Score}, HighestRaceRank: {orderedByScore[i].HighestRaceRank}");
@@ -2017,8 +2011,7 @@ namespace QuaroLia
         {
             var carFastTicks = GetCarFastTicks();
 
-            var tick = new RaceTickFast( carFastTicks, m_elapsedRealTime);
-            return tick;
+            return new RaceTickFast( carFastTicks, m_elapsedRealTime);
         }
 
         /// <summary>
@@ -2048,8 +2041,7 @@ namespace QuaroLia
             byte trackWetness = (byte)HMathf.RoundToInt( Weather.m_trackWetness * 100.0f ); 
             byte temperature = ( byte )HMathf.RoundToInt(Weather.CurrentTemperature);
 
-            var tick = new RaceTickSlow( trackWetness, temperature, carTicks );
-            return tick;
+            return new RaceTickSlow( trackWetness, temperature, carTicks );
         }
 
         /// <summary>
@@ -2107,8 +2099,6 @@ namespace QuaroLia
             Cars.UpdateRaceRank();
             Cars.UpdateTeamRankings();
             Cars.UpdateGapTimes();
-
-            var carPositions = Cars.Select(c => c.RaceRank).ToArray();
         }
         
         #endregion
@@ -2157,7 +2147,7 @@ namespace QuaroLia
             set => m_networking = value;
         }
 
-        public List<Zalnovia.Core.UDP.SessionInfo.SessionConnectionState> PreviousConnectionStates
+        public List<SessionInfo.SessionConnectionState> PreviousConnectionStates
         {
             get => m_previousConnectionStates;
             set => m_previousConnectionStates = value;

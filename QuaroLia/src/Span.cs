@@ -107,8 +107,7 @@ namespace QuaroLia
         /// </summary>
         public float ClampLine(float t, float carHalfWidth)
         {
-            float span = Width;
-            float carPercentOfSpan = carHalfWidth / span;
+            float carPercentOfSpan = carHalfWidth / Width;
             return HMathf.Min(1.0f - carPercentOfSpan, HMathf.Max(carPercentOfSpan, t));
         }
 
@@ -131,12 +130,12 @@ namespace QuaroLia
         public HVector2 WorldPositionFromSpanCoordinate(float distance, float line)
         {
             HVector2 leftToRight = RightToLeft2d;
-            HVector2 flwOtAxel = Fwd2d;
+            HVector2 forward = Fwd2d;
 
-            flwOtAxel *= distance;
+            forward *= distance;
             leftToRight *= line;
             
-            return Left2d + flwOtAxel + leftToRight;
+            return Left2d + forward + leftToRight;
         }
 
         Plane2d GetWallLeft(TrackLayout layout)

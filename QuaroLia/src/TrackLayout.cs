@@ -150,28 +150,27 @@ namespace QuaroLia
 
             // Direction from point i to i+1. On the last point of an open path, the previous
             // segment is used instead. The pit parameter is ignored.
-            int iNext = i;
-            int iPrev = i + 1;
+            int iFrom = i;
+            int iTo = i + 1;
             
-            if(iPrev == TrackPoints.Count)
+            if(iTo == TrackPoints.Count)
             {
                 if (looping)
-                    iPrev = 0;
+                    iTo = 0;
                 else
                 {
-                    iPrev = iNext;
-                    iNext--;
+                    iTo = iFrom;
+                    iFrom--;
                 }
             }
 
-            return (TrackPoints[iPrev].Position -
-                    TrackPoints[iNext].Position).Normalized();
+            return (TrackPoints[iTo].Position -
+                    TrackPoints[iFrom].Position).Normalized();
         }
 
         public HVector3 GetPointPerp(int i)
         {
-            AITrackPoint trackPoint = TrackPoints[i];
-            return trackPoint.GetRightVector();
+            return TrackPoints[i].GetRightVector();
         }
 
         //Returns points in form: Start then two sector points
@@ -207,17 +206,17 @@ namespace QuaroLia
 
             var sectorPoints = GetSectorPoints();
 
-            if (sectorIndex == 0)
+            if (sectorIndex == SECTOR_ONE)
             {
                 startPoint = sectorPoints[0];
                 endPoint = sectorPoints[1];
             }
-            else if (sectorIndex == 1)
+            else if (sectorIndex == SECTOR_TWO)
             {
                 startPoint = sectorPoints[1];
                 endPoint = sectorPoints[2];
             }
-            else if (sectorIndex == 2)
+            else if (sectorIndex == SECTOR_THREE)
             {
                 startPoint = sectorPoints[2];
                 endPoint = sectorPoints[0];
@@ -560,15 +559,15 @@ namespace QuaroLia
             // appended.
             trackPoint0.FirstSpan = spans.Count;
 
-            HVector3 p90 = trackPoint0.Position;
-            HVector3 p91 = trackPoint1.Position;
+            HVector3 p0 = trackPoint0.Position;
+            HVector3 p1 = trackPoint1.Position;
 
-            float length = (p91 - p90).Length();
+            float length = (p1 - p0).Length();
             // About one span every 5 units, with at least one span even for coincident points. For
             // example, a 23-unit segment gives 4 spans, at lerp 0, 0.25, 0.5 and 0.75. The end
             // point belongs to the next segment.
             int numSpans = HMathf.Max(1, (int)(length / kSpanSpacing));
-            float iNumSpans = 1.0f / numSpans;
+            float invNumSpans = 1.0f / numSpans;
             float lerpCoeff = 0;
 
             while (numSpans-- > 0)
@@ -576,7 +575,7 @@ namespace QuaroLia
                 HVector3 spanLeft = HVector3.Lerp(trackPoint0.PositionLeft, trackPoint1.PositionLeft, lerpCoeff);
                 HVector3 spanRight = HVector3.Lerp(trackPoint0.PositionRight, trackPoint1.PositionRight, lerpCoeff);
                 spans.Add(new Span(spanLeft, spanRight, 0.5f, i0, i1, lerpCoeff));
-                lerpCoeff += iNumSpans;
+                lerpCoeff += invNumSpans;
             }
         }
 
@@ -655,37 +654,34 @@ namespace QuaroLia
 
         public HVector3 GetPositionFromDistance(float distance)
         {
-            HVector3 pos = HVector3.zero;
-
             float segmentDistance = 0.0f;
             // The walk starts at the segment between points 0 and 1, so distance is measured from
             // point 0.
             int pointIndex = 1;
-            AITrackPoint endTrackPoint = TrackPoints[pointIndex - 1];
-            AITrackPoint startTrackPoint = TrackPoints[pointIndex];
+            AITrackPoint prevTrackPoint = TrackPoints[pointIndex - 1];
+            AITrackPoint nextTrackPoint = TrackPoints[pointIndex];
 
             //  Add the track point positions
-            segmentDistance = HVector3.Distance(startTrackPoint.Position, endTrackPoint.Position);
+            segmentDistance = HVector3.Distance(nextTrackPoint.Position, prevTrackPoint.Position);
 
             while (distance > segmentDistance)
             {
                 distance -= segmentDistance;
                 pointIndex++;
-                startTrackPoint = TrackPoints[pointIndex];
-                endTrackPoint = TrackPoints[pointIndex - 1];
+                nextTrackPoint = TrackPoints[pointIndex];
+                prevTrackPoint = TrackPoints[pointIndex - 1];
 
                 // If it's the pit lane end, the position is zero
-                if (startTrackPoint.IsPitLane)
+                if (nextTrackPoint.IsPitLane)
                 {
                     pointIndex = 0;
-                    startTrackPoint = TrackPoints[pointIndex];
+                    nextTrackPoint = TrackPoints[pointIndex];
                 }
-                segmentDistance = HVector3.Distance(startTrackPoint.Position, endTrackPoint.Position);
+                segmentDistance = HVector3.Distance(nextTrackPoint.Position, prevTrackPoint.Position);
             }
 
             float lerp = distance / segmentDistance;
-            pos = HVector3.Lerp(endTrackPoint.Position, startTrackPoint.Position, lerp);
-            return pos;
+            return HVector3.Lerp(prevTrackPoint.Position, nextTrackPoint.Position, lerp);
         }
 
         public HVector3 GetPositionFromDistance(float distance, float line)
@@ -696,39 +692,36 @@ namespace QuaroLia
             distance %= TrackDistance;
             distance += TrackDistance;
 
-            HVector3 pos = HVector3.zero;
-
             float segmentDistance = 0.0f;
             int pointIndex = 1;
-            AITrackPoint endTrackPoint = TrackPoints[pointIndex - 1];
-            AITrackPoint startTrackPoint = TrackPoints[pointIndex];
+            AITrackPoint prevTrackPoint = TrackPoints[pointIndex - 1];
+            AITrackPoint nextTrackPoint = TrackPoints[pointIndex];
 
             //  Add the track point positions
-            segmentDistance = HVector3.Distance(startTrackPoint.Position, endTrackPoint.Position);
+            segmentDistance = HVector3.Distance(nextTrackPoint.Position, prevTrackPoint.Position);
 
             while (distance > segmentDistance)
             {
                 distance -= segmentDistance;
                 pointIndex++;
-                startTrackPoint = TrackPoints[pointIndex];
-                endTrackPoint = TrackPoints[pointIndex - 1];
+                nextTrackPoint = TrackPoints[pointIndex];
+                prevTrackPoint = TrackPoints[pointIndex - 1];
 
                 // If it's the pit lane end, the position is zero
-                if (startTrackPoint.IsPitLane)
+                if (nextTrackPoint.IsPitLane)
                 {
                     pointIndex = 0;
-                    startTrackPoint = TrackPoints[pointIndex];
+                    nextTrackPoint = TrackPoints[pointIndex];
                 }
-                segmentDistance = HVector3.Distance(startTrackPoint.Position, endTrackPoint.Position);
+                segmentDistance = HVector3.Distance(nextTrackPoint.Position, prevTrackPoint.Position);
             }
 
             // line runs from 0 to 1, left to right. It is applied at both ends of the segment
             // before interpolating along it.
-            HVector3 laneLeft = HVector3.Lerp(endTrackPoint.PositionLeft, endTrackPoint.PositionRight, line);
-            HVector3 laneRight = HVector3.Lerp(startTrackPoint.PositionLeft, startTrackPoint.PositionRight, line);
+            HVector3 prevLinePos = HVector3.Lerp(prevTrackPoint.PositionLeft, prevTrackPoint.PositionRight, line);
+            HVector3 nextLinePos = HVector3.Lerp(nextTrackPoint.PositionLeft, nextTrackPoint.PositionRight, line);
             float lerp = distance / segmentDistance;
-            pos = HVector3.Lerp(laneLeft, laneRight, lerp);
-            return pos;
+            return HVector3.Lerp(prevLinePos, nextLinePos, lerp);
         }
 
         private float getPointDistanceAlongTrack(int pointIndex)
@@ -754,7 +747,7 @@ namespace QuaroLia
 
                 // Compared by reference, so only this exact instance stops the sum. A point that
                 // is not on the main loop gives the full main-loop length.
-                if((object)nextTrackPoint == (object)point)
+                if(nextTrackPoint == point)
                     break;
             }
 
@@ -789,7 +782,7 @@ namespace QuaroLia
             AITrackPoint chosenPoint = GetPointFromDistance(chosenDistance);
             HVector3 gridOffsetDir = HVector3.zero;
 
-            HVector3 checkLine = chosenPoint.PositionRight - chosenPoint.PositionLeft;
+            HVector3 leftToRight = chosenPoint.PositionRight - chosenPoint.PositionLeft;
 
             // Alternates sides by parity. GridStartOnRight flips which parity takes the
             // left-to-centre offset.
@@ -809,7 +802,7 @@ namespace QuaroLia
             position = GetPositionFromDistance(chosenDistance) + gridOffsetDir * (0.5f + GridPositionDistanceFromMiddle);
             // Rotates the left-to-right direction by -90 degrees about up, so the heading points
             // along the track.
-            rotation = HQuaternion.LookRotation(checkLine.Normalized(), HVector3.up) * HQuaternion.Euler(HVector3.up * -90.0f);
+            rotation = HQuaternion.LookRotation(leftToRight.Normalized(), HVector3.up) * HQuaternion.Euler(HVector3.up * -90.0f);
         }
 
         public void GetWorldCoordinatesFromTrackCoordinates(float trackDistance, float line, out HVector3 position, out HQuaternion rotation)
@@ -1013,11 +1006,11 @@ namespace QuaroLia
 
         public float GetPitStopLinePosition(AITrackPoint pitStopPoint)
         {
-            float curbWidth = HVector3.Distance(pitStopPoint.PositionLeft, pitStopPoint.PositionRight);
+            float width = HVector3.Distance(pitStopPoint.PositionLeft, pitStopPoint.PositionRight);
             // Same spot expressed as a line coordinate. For example, a width of 12 with distance 3
             // gives 1.25 on the right or -0.25 on the left.
-            if (PitGarageOnLeft) return -PitGarageDistance / curbWidth;
-            else return (1.0f + PitGarageDistance / curbWidth);
+            if (PitGarageOnLeft) return -PitGarageDistance / width;
+            else return (1.0f + PitGarageDistance / width);
         }
 
         public int getNextSpan(int span, bool PittingThisLap)
@@ -1123,13 +1116,12 @@ namespace QuaroLia
 
         public RacingSpan CreateRacingSpan(int spanIndex)
         {
-            RacingSpan createdFrom = new RacingSpan
+            return new RacingSpan
             {
                 Line = GetSpanRacingLine(spanIndex),
                 TrackSpan = (short)spanIndex,
                 Radius = GetSpan(spanIndex).Radius,
             };
-            return createdFrom;
         }
 
         /// <summary>
