@@ -3,7 +3,7 @@ using System;
 namespace QuaroLia.Server
 {
     /// <summary>
-    /// Start program: the first argument names the job.
+    /// Start program: the first argument names the command.
     /// </summary>
     public static class Program
     {

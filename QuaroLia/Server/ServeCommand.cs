@@ -8,7 +8,7 @@ using Zalnovia.Core.UDP;
 namespace QuaroLia.Server
 {
     /// <summary>
-    /// The `serve` job: hosts one live ServerRace for two players on a UDP port, as a simulation
+    /// The `serve` command: hosts one live ServerRace for two players on a UDP port, as a simulation
     /// host does, and reports the match to the web service at ServiceUrl.
     /// </summary>
     public class ServeCommand
@@ -83,7 +83,7 @@ namespace QuaroLia.Server
         public void Start()
         {
             DataService.JSONFolder = JsonFolder;
-            ServerRESTClient.k_url = ServiceUrl;
+            ServerRESTClient.Url = ServiceUrl;
             SessionInfo.serverId = k_serverId.ToCharArray();
 
             Boosts = new[] { ownedBoost(), ownedBoost() };

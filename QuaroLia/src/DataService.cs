@@ -25,8 +25,7 @@ namespace QuaroLia
       {
         json = reader.ReadToEnd();
       }
-      T data = JsonConvert.DeserializeObject<T>(json);
-      return data;
+      return JsonConvert.DeserializeObject<T>(json);
     }
 
     public static Weather GetWeather()
@@ -78,12 +77,10 @@ namespace QuaroLia
     /// </summary>
     public static string[] GetFileList(string folder)
     {
-      var fileList = Directory.GetFiles(JSONFolder + folder + "/")
+      return Directory.GetFiles(JSONFolder + folder + "/")
         .Where(f => Path.GetExtension(f).ToLower() == ".json")
         .Select(Path.GetFileNameWithoutExtension)
         .ToArray();
-
-      return fileList;
     }
 
     public static T[] GetAll<T>(string folder)

@@ -21,7 +21,7 @@ namespace QuaroLia
 
 			for (int i = 0; i < m_weatherFactors.Length; ++i)
 			{
-                m_weatherFactors[i] = (i > 0) ? 100.0f : 0.0f;
+                m_weatherFactors[i] = (i > 0) ? k_maxWeather : k_minWeather;
 			}
 
 			// The track starts dry even though later slots are wet.

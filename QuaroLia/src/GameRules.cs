@@ -330,8 +330,8 @@ namespace QuaroLia
 		/// </summary>
 		public float TyreWearAndGripAtTemperature(float temperature)
 		{
-			var stuffWeNeedIdunnoMaybe = HMathf.InverseLerp(ColdTyreTemperature, HotTyreTemperature, temperature);
-			return HMathf.Lerp(TyreGripWearScaleAtLowTemperatures, TyreGripWearScaleAtHighTemperatures, stuffWeNeedIdunnoMaybe);
+			var temperatureBlend = HMathf.InverseLerp(ColdTyreTemperature, HotTyreTemperature, temperature);
+			return HMathf.Lerp(TyreGripWearScaleAtLowTemperatures, TyreGripWearScaleAtHighTemperatures, temperatureBlend);
 		}
 
 		/// <summary>

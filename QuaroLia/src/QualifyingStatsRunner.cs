@@ -90,7 +90,6 @@ namespace QuaroLia
 
         public void Run()
         {
-            float elapsedTime = 0f;
             // Weather is forced to the requested wetness and temperature every tick so the race's
             // own weather cannot drift it.
             m_race.ChangeMode(RaceMode.Qualifying);
@@ -102,8 +101,7 @@ namespace QuaroLia
                 m_race.Weather.MaxTemperature = Temperature;
                 m_race.updateWeather(0);
                 // Fixed step of 0.033 seconds per tick, about 30 ticks per second.
-                RunQualifying(0.033f);
-                elapsedTime += 0.033f;
+                RunQualifying(ServerRace.k_tickRate);
             }
 
 
@@ -203,10 +201,10 @@ namespace QuaroLia
             // without extension is a track name.
             DataService.JSONFolder = Directory.GetCurrentDirectory() + "/../JSON/";
             GameRules gameRules = DataService.GetRules();
-            string exportFolder = DataService.JSONFolder + nameof(ServerTrackData);
-            string[] exportFiles = Directory.GetFiles(exportFolder, "*.json");
+            string trackDataFolder = DataService.JSONFolder + nameof(ServerTrackData);
+            string[] trackDataFiles = Directory.GetFiles(trackDataFolder, "*.json");
 
-            string dummyCSV = "TrackName,BestSoftTime,WorstSoftTime,BestHardTime,WorstHardTime,BestWetTime,WorstWetTime,HotLapMultiplier,WetOnSoft,WetOnHard,WetOnWet";
+            string csv = "TrackName,BestSoftTime,WorstSoftTime,BestHardTime,WorstHardTime,BestWetTime,WorstWetTime,HotLapMultiplier,WetOnSoft,WetOnHard,WetOnWet";
 
             // Store some summary averages of the differences
             List<float> avgHotLapMults = new List<float>();
@@ -214,7 +212,7 @@ namespace QuaroLia
             List<float> avgRainLapsMultOnHard = new List<float>();
             List<float> avgRainLapsMultOnWet = new List<float>();
 
-            foreach (string file in exportFiles)
+            foreach (string file in trackDataFiles)
             {
                 string fileName = Path.GetFileNameWithoutExtension(file);
                 // A new runner per condition so each simulation starts fresh with the same seed.
@@ -224,14 +222,14 @@ namespace QuaroLia
                 runner.TrackWetness = 0f;
                 runner.Run();
                 float[] coldTimes = runner.GetAverageTimes();
-                dummyCSV += Environment.NewLine;
-                dummyCSV += fileName + ",";
-                dummyCSV += coldTimes[0] + ",";
-                dummyCSV += coldTimes[1] + ",";
-                dummyCSV += coldTimes[2] + ",";
-                dummyCSV += coldTimes[3] + ",";
-                dummyCSV += coldTimes[4] + ",";
-                dummyCSV += coldTimes[5] + ",";
+                csv += Environment.NewLine;
+                csv += fileName + ",";
+                csv += coldTimes[0] + ",";
+                csv += coldTimes[1] + ",";
+                csv += coldTimes[2] + ",";
+                csv += coldTimes[3] + ",";
+                csv += coldTimes[4] + ",";
+                csv += coldTimes[5] + ",";
 
                 // Now do another set in hot temperature
                 QualifyingStatsRunner hotRunner = new QualifyingStatsRunner(fileName, 3);
@@ -246,7 +244,7 @@ namespace QuaroLia
                     hotLapMultiples.Add(hotTimes[i] / coldTimes[i]);
                 }
                 avgHotLapMults.Add(hotLapMultiples.Average());
-                dummyCSV += hotLapMultiples.Average() + ",";
+                csv += hotLapMultiples.Average() + ",";
 
                 // Now for wet laps
                 QualifyingStatsRunner wetRunner = new QualifyingStatsRunner(fileName, 3);
@@ -278,9 +276,9 @@ namespace QuaroLia
                 avgRainLapsMultOnSoft.Add(wetOnSoft.Average());
                 avgRainLapsMultOnHard.Add(wetOnHard.Average());
                 avgRainLapsMultOnWet.Add(wetOnWet.Average());
-                dummyCSV += wetOnSoft.Average() + ",";
-                dummyCSV += wetOnHard.Average() + ",";
-                dummyCSV += wetOnWet.Average();
+                csv += wetOnSoft.Average() + ",";
+                csv += wetOnHard.Average() + ",";
+                csv += wetOnWet.Average();
 
                 Console.WriteLine(fileName + " done");
             }
@@ -290,7 +288,7 @@ namespace QuaroLia
             HDebug.LogFormat("On average, rainy laps took {0}% as long on hard tyres", (avgRainLapsMultOnHard.Average() * 100).ToString("F"));
             HDebug.LogFormat("On average, rainy laps took {0}% as long on wet tyres", (avgRainLapsMultOnWet.Average() * 100).ToString("F"));
             // Written to the working directory, replacing any earlier file.
-            File.WriteAllText("qualifyingLapTimes.csv", dummyCSV);
+            File.WriteAllText("qualifyingLapTimes.csv", csv);
         }
     }
 }

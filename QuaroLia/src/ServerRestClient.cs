@@ -17,7 +17,7 @@ namespace QuaroLia
         /// <summary>
         /// Base address of the web service; a host sets it before the first request.
         /// </summary>
-        public static string k_url = "http://game-server.example:3000";
+        public static string Url = "http://game-server.example:3000";
         const string k_startMatch = "/service/api/game/startmatch";
         const string k_purchaseBoosts = "/service/api/game/purchaseboosts";
         const string k_endMatch = "/service/api/game/endmatch";
@@ -51,7 +51,7 @@ namespace QuaroLia
         /// </summary>
         void send(string endpoint, object obj, Action<bool, IDictionary<string, object>> callback)
         {
-            HDebug.Log("[ServerRESTClient] - Sending RESTful message to " + k_url + endpoint);
+            HDebug.Log("[ServerRESTClient] - Sending RESTful message to " + Url + endpoint);
 
             if (IsWaiting)
             {
@@ -85,7 +85,7 @@ namespace QuaroLia
         /// </summary>
         void sendAndAwait(string endpoint, object obj, Action<bool, IDictionary<string, object>> callback)
 		{
-			HDebug.Log("[ServerRESTClient] - Sending RESTful message to " + k_url + endpoint);
+			HDebug.Log("[ServerRESTClient] - Sending RESTful message to " + Url + endpoint);
 
 			if (IsWaiting)
 			{
@@ -148,7 +148,7 @@ namespace QuaroLia
 
 		HttpWebRequest createRequest(string endpoint, string json)
         {
-            HttpWebRequest request = (HttpWebRequest)WebRequest.Create(k_url + endpoint);
+            HttpWebRequest request = (HttpWebRequest)WebRequest.Create(Url + endpoint);
             // A null proxy skips system proxy detection for this request.
             request.Proxy = null;
             request.Method = "POST"; 
@@ -166,7 +166,7 @@ namespace QuaroLia
             }
             catch (WebException ex)
             {
-                HDebug.Log("[ServerRESTClient] - Failed to resolve endpoint " + k_url + endpoint);
+                HDebug.Log("[ServerRESTClient] - Failed to resolve endpoint " + Url + endpoint);
                 HDebug.Log("[ServerRESTClient] - " + ex);
                 // finish clears m_callback and m_request, so the caller's callback gets the
                 // failure here and later finish calls find no callback.

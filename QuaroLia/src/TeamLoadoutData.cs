@@ -57,8 +57,7 @@ namespace QuaroLia
 				m_gearboxComponent
 			};
 
-			var componentsBytes = components.SelectMany(c => c.ToByteArray()).ToArray();
-			return componentsBytes;
+			return components.SelectMany(c => c.ToByteArray()).ToArray();
 		}
 
 		public void Serialize(ByteWriter writer)

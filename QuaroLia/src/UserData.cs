@@ -25,7 +25,7 @@ public class UserData
     public static string FakeUserNameFromID(string zalnoviaID) 
     {
         int num = Mathf.Abs(zalnoviaID.GetHashCode() % 1000000);
-        return "Guest" + num.ToString("000000"); ;
+        return "Guest" + num.ToString("000000");
     }
 
     /// <summary>

@@ -84,8 +84,7 @@ namespace QuaroLia
         }
 
         public WeatherType RandomWeather() {
-            float factor = RandomRange(MinWeatherFactor, MaxWeatherFactor);
-            return GetWeatherTypeForFactor(factor);
+            return GetWeatherTypeForFactor(RandomRange(MinWeatherFactor, MaxWeatherFactor));
         }
 
         /// <summary>
@@ -229,8 +228,7 @@ namespace QuaroLia
         }
 
         public WeatherType GetWeather(int weatherIndex = 0) {
-            var factor = GetFactor(weatherIndex);
-            return GetWeatherTypeForFactor(factor);
+            return GetWeatherTypeForFactor(GetFactor(weatherIndex));
         }
 
         public float GetTimeToNextWeather() {
@@ -259,9 +257,9 @@ namespace QuaroLia
         }
 
         public bool ShouldCarUseWetTyres(ServerCar car) {
-            var raceStartTyreDecision = GetTimeToNextRain();
+            var timeToNextRain = GetTimeToNextRain();
             // Wet tyres are chosen if it rains now or rain arrives within one best qualifying lap.
-            return HMathf.Approximately(raceStartTyreDecision, 0f) || raceStartTyreDecision < car.BestQualifyingLapTime;
+            return HMathf.Approximately(timeToNextRain, 0f) || timeToNextRain < car.BestQualifyingLapTime;
         }
 
         public ETyreType ChooseBestTyresForWeather(ServerCar car, bool randomiseDryTyres) {

@@ -34,7 +34,7 @@ namespace QuaroLia.Tests
 			public ScriptedService()
 			{
 				m_listener.Start();
-				ServerRESTClient.k_url = "http://127.0.0.1:" + ((IPEndPoint)m_listener.LocalEndpoint).Port;
+				ServerRESTClient.Url = "http://127.0.0.1:" + ((IPEndPoint)m_listener.LocalEndpoint).Port;
 				new Thread(() =>
 				{
 					try
